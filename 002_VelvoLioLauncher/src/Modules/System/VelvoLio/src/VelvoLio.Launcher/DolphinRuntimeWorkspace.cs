@@ -1,0 +1,3 @@
+namespace VelvoLio.Launcher;
+
+public sealed record DolphinLaunchContext(string UserDirectory, bool IsPrepared);

@@ -1,0 +1,667 @@
+namespace VelvoLio.Windows;
+
+public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
+{
+    private string GetCoverCacheKey(VelvoLio.FolioSpace.FolioSpaceGame game)
+    {
+        var endpoint = EndpointTextBox.Text?.Trim().TrimEnd('/') ?? string.Empty;
+        return $"{endpoint}\n{game.Id}\n{game.CoverUrl?.Trim()}";
+    }
+
+    private async System.Threading.Tasks.Task SetCoverSourceAsync(
+        byte[] bytes, System.Threading.CancellationToken cancellationToken)
+    {
+        GameCoverImage.Source
+            = await CreateBitmapImageAsync(bytes, cancellationToken);
+    }
+
+    private static async System.Threading.Tasks.Task<
+        Microsoft.UI.Xaml.Media.Imaging.BitmapImage> CreateBitmapImageAsync(
+            byte[] bytes, System.Threading.CancellationToken cancellationToken)
+    {
+        using var stream = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+        await stream.WriteAsync(System.Runtime.InteropServices.WindowsRuntime
+            .WindowsRuntimeBuffer.Create(bytes, 0, bytes.Length, bytes.Length));
+        cancellationToken.ThrowIfCancellationRequested();
+        stream.Seek(0);
+        var image = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+        await image.SetSourceAsync(stream);
+        cancellationToken.ThrowIfCancellationRequested();
+        return image;
+    }
+
+    private bool TryGetConnectionSilently(
+        out System.Uri endpoint, out string token)
+    {
+        if (!System.Uri.TryCreate(
+                EndpointTextBox.Text, System.UriKind.Absolute, out endpoint)
+            || endpoint is null)
+        {
+            endpoint = null;
+            token = string.Empty;
+            return false;
+        }
+        token = TokenPasswordBox.Password;
+        if (RememberTokenCheckBox.IsChecked == true
+            && string.IsNullOrWhiteSpace(token))
+        {
+            try
+            {
+                token = VelvoLio.Windows.Security.WindowsCredentialStore
+                    .ReadFolioSpaceToken(endpoint) ?? string.Empty;
+                TokenPasswordBox.Password = token;
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // Opening the artwork cache must not demand a vault password.
+                return false;
+            }
+        }
+        return true;
+    }
+
+    private bool TryGetCoverCacheContext(
+        out System.Uri endpoint, out string token, out string cacheRoot)
+    {
+        if (!TryGetConnectionSilently(out endpoint, out token))
+        {
+            cacheRoot = string.Empty;
+            return false;
+        }
+        var root = CacheRootTextBox.Text?.Trim();
+        if (string.IsNullOrWhiteSpace(root)
+            || !System.IO.Path.IsPathFullyQualified(root))
+        {
+            cacheRoot = string.Empty;
+            return false;
+        }
+        cacheRoot = System.IO.Path.GetFullPath(root);
+        return true;
+    }
+
+    private static void TryDeleteCachedCover(
+        System.Uri endpoint, string gameId, string cacheRoot)
+    {
+        try
+        {
+            VelvoLio.FolioSpace.GameCoverCache.Delete(endpoint, gameId, cacheRoot);
+        }
+        catch (System.IO.IOException)
+        {
+            // A stale temporary cover can be replaced on the next successful load.
+        }
+        catch (System.UnauthorizedAccessException)
+        {
+        }
+    }
+
+    private async void GameDetailsButton_Click(
+        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        if (!TryGetSelectedGameConnection(
+                out var endpoint, out var token, out var game))
+        {
+            return;
+        }
+
+        try
+        {
+            StatusTextBlock.Text = $"Loading manifest for {game.Title}...";
+            var client = new VelvoLio.FolioSpace.FolioSpaceClient(
+                SharedHttpClient);
+            var manifest = await client.GetGameManifestAsync(
+                endpoint, game.ManifestUrl, token);
+
+            PayloadTextBox.Text = System.Text.Json.JsonSerializer.Serialize(
+                manifest, IndentedJson);
+            StatusTextBlock.Text
+                = $"Loaded manifest for {manifest.Game.Title}. " +
+                $"Entry file: {manifest.EntryFile ?? "(server default)"}.";
+        }
+        catch (System.Net.Http.HttpRequestException exception)
+        {
+            StatusTextBlock.Text = "Manifest request failed: " + exception.Message;
+        }
+        catch (System.Text.Json.JsonException exception)
+        {
+            StatusTextBlock.Text = "Manifest response was invalid: " + exception.Message;
+        }
+    }
+
+    private async void LoadManifestButton_Click(
+        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        if (!TryGetSelectedGameConnection(
+                out var endpoint, out var token, out var game))
+        {
+            return;
+        }
+
+        try
+        {
+            StatusTextBlock.Text = $"Loading manifest for {game.Title}...";
+            var client = new VelvoLio.FolioSpace.FolioSpaceClient(
+                SharedHttpClient);
+            var manifest = await client.GetGameManifestAsync(
+                endpoint, game.ManifestUrl, token);
+
+            PayloadTextBox.Text = System.Text.Json.JsonSerializer.Serialize(
+                manifest, IndentedJson);
+            StatusTextBlock.Text
+                = $"Loaded manifest for {manifest.Game.Title}. " +
+                $"Entry file: {manifest.EntryFile ?? "(server default)"}.";
+        }
+        catch (System.Net.Http.HttpRequestException exception)
+        {
+            StatusTextBlock.Text = "Manifest request failed: " + exception.Message;
+        }
+        catch (System.Text.Json.JsonException exception)
+        {
+            StatusTextBlock.Text = "Manifest response was invalid: " + exception.Message;
+        }
+    }
+
+    private async void CacheGameButton_Click(
+        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        await PrepareSelectedGameAsync(startAfterPreparation: false);
+    }
+
+    private async void PlayGameButton_Click(
+        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        if (GamesListView.SelectedItem
+                is VelvoLio.FolioSpace.FolioSpaceGame selectedGame
+            && IsPc98Game(selectedGame)
+            && _preparedDiagnostics is
+                {
+                    CanLaunch: false,
+                    Summary: var summary
+                }
+            && summary.StartsWith(
+                "NP2kai requires user-supplied PC-98 firmware before launch.",
+                System.StringComparison.Ordinal))
+        {
+            OpenPc98FirmwareFolder();
+            return;
+        }
+
+        await PrepareSelectedGameAsync(startAfterPreparation: true);
+    }
+
+    private async System.Threading.Tasks.Task PrepareSelectedGameAsync(
+        bool startAfterPreparation)
+    {
+        if (!TryGetSelectedGameConnection(out var endpoint, out var token, out var game))
+            return;
+        if (startAfterPreparation
+            && !string.IsNullOrWhiteSpace(_activeRuntimeSessionId))
+        {
+            StatusTextBlock.Text
+                = "Stop the active runtime before starting another game.";
+            return;
+        }
+        if (_contentPreparationCancellation is not null)
+        {
+            StatusTextBlock.Text
+                = "Another content preparation is still stopping. Try again in a moment.";
+            return;
+        }
+        var cancellation = new System.Threading.CancellationTokenSource();
+        VelvoLio.FolioSpace.FolioSpaceGameResolveRequest attemptedResolveRequest = null;
+        _contentPreparationCancellation = cancellation;
+        CacheGameButton.IsEnabled = false;
+        PlayGameButton.IsEnabled = false;
+        DownloadProgressBar.IsIndeterminate = true;
+        DownloadsPageProgressBar.IsIndeterminate = true;
+        DownloadProgressBar.Value = 0;
+        DownloadsPageProgressBar.Value = 0;
+        DownloadsStatusTextBlock.Text = "正在准备《" + game.Title + "》…";
+        try
+        {
+            if (!TryGetCacheRoot(out var cacheRoot))
+                return;
+
+            StatusTextBlock.Text = $"正在校验《{game.Title}》的本地内容…";
+            var localLookup = await VelvoLio.FolioSpace.GameContentCache
+                .TryRestoreLocalAsync(
+                    endpoint, game, cacheRoot, verifyFiles: true,
+                    cancellation.Token);
+            if (localLookup.IsReady && localLookup.Content is { } local
+                && CanUseInstalledRuntime(
+                    (local.Game ?? game), local, out var cachedRuntimeIssue))
+            {
+                _cachedContentByGameId[game.Id] = local;
+                _dosLaunchContextByGameId.Remove(game.Id);
+                PayloadTextBox.Text
+                    = System.Text.Json.JsonSerializer.Serialize(local, IndentedJson);
+                StatusTextBlock.Text = $"已使用本机验证缓存：《{(local.Game ?? game).Title}》。";
+                ContentStatusTextBlock.Text = "本地内容完整，无需连接服务端即可启动。";
+                PrepareRuntimeButton.IsEnabled = true;
+                ChangeDosStartupButton.IsEnabled
+                    = ResetDosStartupButton.IsEnabled
+                    = VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(
+                        local.Game ?? game);
+                DownloadsStatusTextBlock.Text = $"《{(local.Game ?? game).Title}》本地内容已就绪。";
+                if (startAfterPreparation)
+                    await PrepareAndStartRuntimeAsync(
+                        local.Game ?? game, local);
+                return;
+            }
+
+            StatusTextBlock.Text = $"正在为《{game.Title}》协商兼容运行配置…";
+            var client = new VelvoLio.FolioSpace.FolioSpaceClient(SharedHttpClient);
+            InvalidateCapabilitiesIfSessionChanged(endpoint, token);
+            var capabilities = await client.ProbeAsync(endpoint, token, cancellation.Token);
+            if (!capabilities.IsSuccess)
+                throw new System.Net.Http.HttpRequestException(capabilities.Message);
+            _supportsDosArchiveLaunch = capabilities
+                .SupportsCapability("dosArchiveLaunchV1");
+            _supportsGameLaunchResolver = capabilities
+                .SupportsCapability("gameLaunchResolver");
+
+            var resolveRequest = await VelvoLio.Launcher.RuntimeCapabilityCatalog
+                .CreateResolveRequestAsync(
+                    game,
+                    VelvoLio.Launcher.RuntimeProfileStore.Load(),
+                    ClientVersion,
+                    cancellation.Token);
+            attemptedResolveRequest = resolveRequest;
+            var launchSelection = await client.ResolveGameLaunchOrManifestAsync(
+                endpoint,
+                game,
+                token,
+                resolveRequest,
+                _supportsGameLaunchResolver,
+                cancellation.Token);
+            var manifest = launchSelection.Manifest;
+
+            var effectiveGame = manifest.Game;
+            if (launchSelection.Profile is { } selectedProfile)
+                ValidateResolvedRuntimeRoute(effectiveGame, selectedProfile);
+            var existingContentLookup = launchSelection.UsedLegacyManifest
+                ? await VelvoLio.FolioSpace.GameContentCache
+                    .TryAdoptLegacyManifestAsync(
+                        endpoint, manifest, cacheRoot, cancellation.Token)
+                : await VelvoLio.FolioSpace.GameContentCache.TryRestoreAsync(
+                    endpoint, effectiveGame, cacheRoot,
+                    launchSelection.Profile, cancellation.Token);
+            if (existingContentLookup.IsReady && existingContentLookup.Content is { } existingContent)
+            {
+                StatusTextBlock.Text
+                    = launchSelection.Profile is null
+                    ? $"Using verified cached content for {game.Title} through the legacy manifest."
+                    : $"Using verified cached content for {game.Title} with launch profile "
+                        + $"{launchSelection.Profile.LaunchProfileId} r{launchSelection.Profile.ProfileRevision}.";
+                if (launchSelection.UsedLegacyManifest
+                    && startAfterPreparation
+                    && VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game))
+                {
+                    (effectiveGame, existingContent) = await RefreshDosLaunchForStartAsync(
+                        endpoint, token, game, existingContent, cacheRoot,
+                        cancellation.Token);
+                }
+            }
+            else
+            {
+                StatusTextBlock.Text
+                    = launchSelection.Profile is null
+                    ? $"正在按旧版清单准备《{game.Title}》…" : $"正在按运行配置 {launchSelection.Profile.LaunchProfileId} r{launchSelection.Profile.ProfileRevision} 准备《{game.Title}》…";
+                var progress = new System.Progress<
+                    VelvoLio.FolioSpace.DownloadProgress>(UpdateDownloadProgress);
+                existingContent = await _contentCache.CacheAsync(
+                    endpoint,
+                    manifest,
+                    token,
+                    cacheRoot,
+                    progress,
+                    launchSelection.Profile,
+                    cancellation.Token);
+                _dosLaunchMetadataWarningsByGameId.Remove(game.Id);
+            }
+
+            cancellation.Token.ThrowIfCancellationRequested();
+            _cachedContentByGameId[game.Id] = existingContent;
+            _dosLaunchContextByGameId.Remove(game.Id);
+            PayloadTextBox.Text = System.Text.Json.JsonSerializer.Serialize(
+                existingContent,
+                IndentedJson);
+            StatusTextBlock.Text
+                = $"Content ready for {effectiveGame.Title}. " +
+                $"Entry file: {existingContent.EntryFilePath}";
+            ContentStatusTextBlock.Text = "本地内容完整，已通过大小与校验值检查。";
+            PrepareRuntimeButton.IsEnabled = true;
+            ChangeDosStartupButton.IsEnabled = VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(effectiveGame);
+            ResetDosStartupButton.IsEnabled = ChangeDosStartupButton.IsEnabled;
+            DownloadsStatusTextBlock.Text = $"《{effectiveGame.Title}》内容已就绪。";
+            if (startAfterPreparation)
+                await PrepareAndStartRuntimeAsync(
+                    effectiveGame,
+                    existingContent);
+        }
+        catch (VelvoLio.FolioSpace.FolioSpaceLaunchProfileUnavailableException exception)
+        {
+            StatusTextBlock.Text = DescribeUnavailableLaunchProfile(
+                game, attemptedResolveRequest, exception);
+        }
+        catch (System.Text.Json.JsonException exception)
+        {
+            StatusTextBlock.Text = "FolioSpace returned an invalid launch profile: " + exception.Message;
+        }
+        catch (System.Net.Http.HttpRequestException exception)
+        {
+            StatusTextBlock.Text = "Content download failed: " + exception.Message;
+        }
+        catch (System.IO.InvalidDataException exception)
+        {
+            StatusTextBlock.Text = "Content verification failed: " + exception.Message;
+        }
+        catch (System.IO.IOException exception)
+        {
+            StatusTextBlock.Text = "Cache write failed: " + exception.Message;
+        }
+        catch (System.UnauthorizedAccessException exception)
+        {
+            StatusTextBlock.Text = "Cache access failed: " + exception.Message;
+        }
+        catch (System.OperationCanceledException)
+        when (cancellation.IsCancellationRequested)
+        {
+            StatusTextBlock.Text = $"Content preparation canceled for {game.Title}.";
+        }
+        finally
+        {
+            if (ReferenceEquals(_contentPreparationCancellation, cancellation))
+            {
+                _contentPreparationCancellation.Dispose();
+                _contentPreparationCancellation = null;
+            }
+            CacheGameButton.IsEnabled
+                = GamesListView.SelectedItem
+                    is VelvoLio.FolioSpace.FolioSpaceGame;
+            UpdatePrimaryActionState();
+        }
+    }
+
+    private static void ValidateResolvedRuntimeRoute(
+        VelvoLio.FolioSpace.FolioSpaceGame effectiveGame,
+        VelvoLio.FolioSpace.FolioSpaceLaunchProfileIdentity profile)
+    {
+        var expectedRoute = VelvoLio.Launcher.RuntimeLaunchPlanner.Resolve(effectiveGame);
+        var expectedRuntimeId = expectedRoute.IsSupported
+            ? VelvoLio.Launcher.RuntimeCapabilityCatalog.GetRuntimeId(expectedRoute.Kind)
+            : "unsupported";
+        if (!string.Equals(expectedRuntimeId, profile.RuntimeId,
+                StringComparison.OrdinalIgnoreCase))
+        {
+            throw new System.IO.InvalidDataException(
+                $"Resolved manifest routes to runtime '{expectedRuntimeId}', " +
+                $"but profile '{profile.LaunchProfileId}' selected '{profile.RuntimeId}'.");
+        }
+        if (expectedRoute.Kind == VelvoLio.Launcher.RuntimeKind.Libretro
+            && !string.Equals(
+                VelvoLio.Launcher.RuntimeCapabilityCatalog.GetLibretroCoreId(effectiveGame),
+                profile.CoreId,
+                StringComparison.OrdinalIgnoreCase))
+        {
+            throw new System.IO.InvalidDataException(
+                "Resolved manifest routes to a different Libretro core than " +
+                $"profile '{profile.LaunchProfileId}'.");
+        }
+    }
+
+    private static string DescribeUnavailableLaunchProfile(
+        VelvoLio.FolioSpace.FolioSpaceGame game,
+        VelvoLio.FolioSpace.FolioSpaceGameResolveRequest request,
+        VelvoLio.FolioSpace.FolioSpaceLaunchProfileUnavailableException exception)
+    {
+        var runtime = request?.Runtimes is { Count: > 0 } runtimes ? runtimes[0] : null;
+        if (runtime is null)
+            return $"本机没有可用于《{game.Title}》的运行环境；请先在“运行环境”页面修复模拟器路径。";
+        if (request?.Runtimes is { Count: > 1 } multipleRuntimes
+            && VelvoLio.Launcher.PlatformFilterCatalog.IsAggregateArcade(game.Platform))
+        {
+            var candidates = string.Join("、", multipleRuntimes.Select(candidate =>
+                string.Equals(candidate.Id, "mame", StringComparison.OrdinalIgnoreCase)
+                    ? $"MAME {candidate.Version ?? "未知版本"}"
+                    : string.Equals(candidate.Id, "libretro", StringComparison.OrdinalIgnoreCase)
+                        ? $"Libretro/{candidate.CoreId ?? "未知核心"}"
+                        : candidate.Id));
+            return $"该条目仍使用聚合 Arcade 分类；客户端已上报 {candidates}，但服务端没有返回可验证的规范平台 Profile。"
+                + $" 请由服务端完成 short name、平台和依赖闭包归一化。服务端返回：{exception.Message}";
+        }
+        if (string.Equals(runtime.Id, "mame", StringComparison.OrdinalIgnoreCase))
+            return $"服务端尚未为本机 MAME {runtime.Version ?? "未知版本"} 发布兼容 profile；"
+                + $"ROM 尚未下载，需服务端完成该版本审计和 profile 部署后重试。服务端返回：{exception.Message}";
+        if (string.Equals(runtime.Id, "libretro", StringComparison.OrdinalIgnoreCase)
+            && string.Equals(runtime.CoreId, "fbneo", StringComparison.OrdinalIgnoreCase))
+            return "服务端尚未为当前 FBNeo 核心发布兼容 profile；需按 core SHA-256 部署 CPS/Neo Geo 内容配置后重试。 服务端返回："
+                + exception.Message;
+        return $"服务端没有与本机 {runtime.Id} 运行环境兼容的游戏配置：{exception.Message}";
+    }
+
+    private async System.Threading.Tasks.Task<
+        (VelvoLio.FolioSpace.FolioSpaceGame EffectiveGame,
+         VelvoLio.FolioSpace.CachedGameContent Content)>
+        RefreshDosLaunchForStartAsync(
+            System.Uri endpoint,
+            string token,
+            VelvoLio.FolioSpace.FolioSpaceGame catalogGame,
+            VelvoLio.FolioSpace.CachedGameContent cachedContent,
+            string cacheRoot,
+            System.Threading.CancellationToken cancellationToken)
+    {
+        if (cachedContent.LaunchProfile is not null)
+            throw new InvalidOperationException(
+                "Profile-backed DOS content must be refreshed through the launch-profile resolver, not the legacy manifest endpoint.");
+        if (string.IsNullOrWhiteSpace(catalogGame.ManifestUrl))
+            throw new System.IO.InvalidDataException("The legacy DOS catalog item has no manifest URL.");
+        try
+        {
+            StatusTextBlock.Text = $"正在刷新《{catalogGame.Title}》的 DOS 启动配置…";
+            var manifest = await new VelvoLio.FolioSpace.FolioSpaceClient(SharedHttpClient)
+                .GetGameManifestAsync(
+                    endpoint, catalogGame.ManifestUrl, token, cancellationToken);
+            try
+            {
+                var refreshedContent = await VelvoLio.FolioSpace.GameContentCache
+                    .RefreshDosLaunchMetadataAsync(
+                        catalogGame, cachedContent, manifest, cancellationToken);
+                _dosLaunchMetadataWarningsByGameId.Remove(catalogGame.Id);
+                return (manifest.Game, refreshedContent);
+            }
+            catch (VelvoLio.FolioSpace.DosArchiveRevisionChangedException)
+            {
+                StatusTextBlock.Text = $"《{catalogGame.Title}》归档版本已变化，正在重新下载并校验…";
+                var progress = new System.Progress<
+                    VelvoLio.FolioSpace.DownloadProgress>(UpdateDownloadProgress);
+                var replacedContent = await _contentCache.CacheAsync(
+                    endpoint, manifest, token, cacheRoot,
+                    progress, launchProfile: null, cancellationToken);
+                _dosLaunchMetadataWarningsByGameId.Remove(catalogGame.Id);
+                return (manifest.Game, replacedContent);
+            }
+        }
+        catch (Exception exception) when (
+            exception is System.Net.Http.HttpRequestException
+            or System.Text.Json.JsonException
+            or System.IO.InvalidDataException
+            or System.IO.IOException)
+        {
+            _dosLaunchMetadataWarningsByGameId[catalogGame.Id]
+                = "DOS 启动清单暂时无法刷新，已使用最近一次有效配置：" + exception.Message;
+            return (catalogGame, cachedContent);
+        }
+    }
+
+    private async void PrepareRuntimeButton_Click(
+        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        await PrepareSelectedGameAsync(startAfterPreparation: false);
+    }
+
+    private async void StartRuntimeButton_Click(
+        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        await PrepareSelectedGameAsync(startAfterPreparation: true);
+    }
+
+    private async System.Threading.Tasks.Task PrepareAndStartRuntimeAsync(
+        VelvoLio.FolioSpace.FolioSpaceGame game,
+        VelvoLio.FolioSpace.CachedGameContent cachedContent)
+    {
+        try
+        {
+            if (!await EnsureDosArchiveLaunchAsync(game, cachedContent, forceChooser: false))
+                return;
+            var prepared = PrepareRuntime(game, cachedContent);
+            if (prepared)
+            {
+                prepared = await ConfirmLaunchAsync(game);
+            }
+            if (prepared)
+            {
+                StartPreparedRuntime();
+            }
+        }
+        catch (System.IO.IOException exception)
+        {
+            StatusTextBlock.Text = "Runtime profile could not be read: " + exception.Message;
+        }
+        catch (System.Text.Json.JsonException exception)
+        {
+            StatusTextBlock.Text = "Runtime profile is invalid: " + exception.Message;
+        }
+    }
+
+
+    private async void ChangeDosStartupButton_Click(
+        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        if (GamesListView.SelectedItem is not VelvoLio.FolioSpace.FolioSpaceGame game
+            || !VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game)
+            || !_cachedContentByGameId.TryGetValue(game.Id, out var cachedContent))
+        {
+            StatusTextBlock.Text = "请先缓存并校验一个 DOS 归档游戏。";
+            return;
+        }
+        if (await EnsureDosArchiveLaunchAsync(game, cachedContent, forceChooser: true))
+        {
+            PrepareRuntime(game, cachedContent);
+        }
+    }
+
+    private async void ResetDosStartupButton_Click(
+        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        if (GamesListView.SelectedItem is not VelvoLio.FolioSpace.FolioSpaceGame game
+            || !VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game)
+            || !_cachedContentByGameId.TryGetValue(game.Id, out var cachedContent)
+            || string.IsNullOrWhiteSpace(cachedContent.VerifiedMainSha1))
+        {
+            StatusTextBlock.Text = "请先缓存并校验一个 DOS 归档游戏。";
+            return;
+        }
+        try
+        {
+            await System.Threading.Tasks.Task.Run(() =>
+                VelvoLio.Launcher.DosLaunchSelectionStore.Clear(
+                    game.Id, cachedContent.VerifiedMainSha1));
+            _dosLaunchContextByGameId.Remove(game.Id);
+            if (await EnsureDosArchiveLaunchAsync(game, cachedContent, forceChooser: false))
+            {
+                PrepareRuntime(game, cachedContent);
+            }
+        }
+        catch (Exception exception) when (
+            exception is System.IO.IOException
+            or UnauthorizedAccessException
+            or System.Text.Json.JsonException)
+        {
+            StatusTextBlock.Text = "DOS 启动程序选择无法重置：" + exception.Message;
+            ContentStatusTextBlock.Text = StatusTextBlock.Text;
+        }
+    }
+
+    private async System.Threading.Tasks.Task<bool> EnsureDosArchiveLaunchAsync(
+        VelvoLio.FolioSpace.FolioSpaceGame game,
+        VelvoLio.FolioSpace.CachedGameContent cachedContent,
+        bool forceChooser)
+    {
+        if (!VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game))
+            return true;
+        if (!_supportsDosArchiveLaunch)
+        {
+            StatusTextBlock.Text = "FolioSpace 未声明 dosArchiveLaunchV1，已阻止 DOS 归档解压启动。";
+            return false;
+        }
+        StatusTextBlock.Text = $"正在安全解压并读取《{game.Title}》的 DOS 启动程序…";
+        ContentStatusTextBlock.Text = "正在检查归档路径、大小和启动候选项…";
+        VelvoLio.Launcher.DosArchivePreparationResult prepared;
+        try
+        {
+            prepared = await System.Threading.Tasks.Task.Run(
+                () => VelvoLio.Launcher.DosArchiveWorkspace.Prepare(
+                    game, cachedContent, allowAutomaticSelection: true));
+        }
+        catch (Exception exception) when (exception is System.IO.IOException
+            or System.UnauthorizedAccessException
+            or System.Text.Json.JsonException)
+        {
+            StatusTextBlock.Text = "DOS 启动工作区读取失败：" + exception.Message;
+            ContentStatusTextBlock.Text = StatusTextBlock.Text;
+            return false;
+        }
+        if (prepared.State == VelvoLio.Launcher.DosArchivePreparationState.Invalid)
+        {
+            StatusTextBlock.Text = prepared.Message;
+            ContentStatusTextBlock.Text = prepared.Message;
+            return false;
+        }
+        if (!forceChooser
+            && prepared.State == VelvoLio.Launcher.DosArchivePreparationState.Ready
+            && prepared.Context is not null)
+        {
+            ApplyDosLaunchContext(game, prepared.Context);
+            return true;
+        }
+        if (prepared.Candidates.Count == 0)
+        {
+            StatusTextBlock.Text = prepared.Message;
+            ContentStatusTextBlock.Text = prepared.Message;
+            return false;
+        }
+        var selected = await ShowDosStartupChooserAsync(game, prepared.Candidates);
+        if (selected is null)
+        {
+            StatusTextBlock.Text = $"已取消《{game.Title}》的 DOS 启动程序选择。";
+            return false;
+        }
+        var requested = await System.Threading.Tasks.Task.Run(
+            () => VelvoLio.Launcher.DosArchiveWorkspace.Prepare(
+                game, cachedContent, selected.RelativePath, allowAutomaticSelection: false));
+        if (requested.State != VelvoLio.Launcher.DosArchivePreparationState.Ready
+            || requested.Context is null)
+        {
+            StatusTextBlock.Text = requested.Message;
+            ContentStatusTextBlock.Text = requested.Message;
+            return false;
+        }
+        try
+        {
+            await System.Threading.Tasks.Task.Run(() =>
+                VelvoLio.Launcher.DosArchiveWorkspace.SaveSelection(
+                    game.Id, requested.Context.ArchiveSha1, requested.Context.EntryRelativePath));
+        }
+        catch (Exception exception) when (exception is System.IO.IOException
+            or System.UnauthorizedAccessException
+            or System.Text.Json.JsonException)
+        {
+            StatusTextBlock.Text = "DOS 启动程序选择无法保存：" + exception.Message;
+            ContentStatusTextBlock.Text = StatusTextBlock.Text;
+            return false;
+        }
+        ApplyDosLaunchContext(game, requested.Context);
+        return true;
+    }
+}
