@@ -397,7 +397,7 @@ public static class ManifestCompatibilityAnalyzer
 
     private static void ValidateUrl(string value, string label, List<ManifestCompatibilityIssue> issues)
     {
-        if (Uri.TryCreate(value, UriKind.Absolute, out var uri))
+        if (!value.StartsWith('/') && Uri.TryCreate(value, UriKind.Absolute, out var uri))
         {
             if (uri.Scheme is not ("http" or "https"))
                 issues.Add(Error("unsupported-file-url", $"Manifest URL for '{label}' uses unsupported scheme '{uri.Scheme}'."));
