@@ -171,7 +171,7 @@ public static class DolphinRuntimeWorkspace
         }
     }
 
-    private static int FindOrAddSection(List<string> lines, string sectionName)
+    internal static int FindOrAddSection(List<string> lines, string sectionName)
     {
         var existing = FindSection(lines, sectionName);
         if (existing >= 0) return existing;
@@ -189,7 +189,7 @@ public static class DolphinRuntimeWorkspace
         return -1;
     }
 
-    private static int FindSectionEnd(List<string> lines, int sectionStart)
+    internal static int FindSectionEnd(List<string> lines, int sectionStart)
     {
         for (var i = sectionStart + 1; i < lines.Count; i++)
         {
@@ -199,7 +199,7 @@ public static class DolphinRuntimeWorkspace
         return lines.Count;
     }
 
-    private static void SetValue(List<string> lines, int sectionStart, ref int sectionEnd, string key, string value, bool overwriteExisting)
+    internal static void SetValue(List<string> lines, int sectionStart, ref int sectionEnd, string key, string value, bool overwriteExisting)
     {
         for (var i = sectionStart + 1; i < sectionEnd; i++)
         {
@@ -213,7 +213,7 @@ public static class DolphinRuntimeWorkspace
         sectionEnd++;
     }
 
-    private static string GetDataRoot()
+    public static string GetDataRoot()
     {
         var configured = Environment.GetEnvironmentVariable("VELVOLIO_DATA_ROOT");
         if (!string.IsNullOrWhiteSpace(configured)) return Path.GetFullPath(configured);

@@ -266,7 +266,7 @@ public sealed class RuntimeLaunchPlanner
         RuntimeDisplayResolution supermodelDisplayResolution)
     {
         var family = ArcadeRenderSettings.ResolveFamily(game.Platform);
-        if (kind == RuntimeKind.Flycast && family is ArcadeRenderFamily.NaomiAtomiswave or ArcadeRenderFamily.Model2)
+        if (kind == RuntimeKind.Flycast && family is ArcadeRenderFamily.Naomi or ArcadeRenderFamily.Naomi2)
         {
             var baseHeight = settings.GetScale(family) * 480;
             SetFlycastConfiguration(arguments, "rend:Resolution", baseHeight.ToString(CultureInfo.InvariantCulture));

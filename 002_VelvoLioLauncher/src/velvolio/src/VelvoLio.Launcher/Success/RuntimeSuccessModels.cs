@@ -73,9 +73,9 @@ public sealed record RuntimeAutoConfigurationResult(
     /// Creates a result for a ready runtime profile.
     public static RuntimeAutoConfigurationResult Ready(
         RuntimeProfile profile,
-        bool wasUpdated,
+        bool profileWasSaved,
         string message) =>
-        new(profile.Kind, true, wasUpdated, profile, message, Array.Empty<string>());
+        new(profile.Kind, true, profileWasSaved, profile, message, Array.Empty<string>());
 
     /// Creates a result for a runtime that could not be found.
     public static RuntimeAutoConfigurationResult NotFound(
