@@ -129,7 +129,8 @@ public static class DosArchiveWorkspace
     }
 
     /// <summary>
-    /// Every entry as a safe archive-relative path: no absolute, parent, empty or reserved segments, no two names that DOS would see as one, and a bounded extracted size.
+    /// Every entry as a safe archive-relative path: no absolute, parent, empty or reserved segments,
+    /// no two names that DOS would see as one, and a bounded extracted size.
     /// </summary>
     private static Dictionary<string, ZipArchiveEntry> ValidateEntries(ZipArchive archive)
     {
