@@ -121,14 +121,14 @@ public sealed partial class MainWindow : Window
         try { _gameCubeRenderSettings = GameCubeRenderSettingsStore.Load(); } catch (IOException exception) { StatusTextBlock.Text = $"GameCube render settings could not be read: {exception.Message}"; } catch (UnauthorizedAccessException exception) { StatusTextBlock.Text = $"GameCube render settings access failed: {exception.Message}"; } catch (JsonException exception) { StatusTextBlock.Text = $"GameCube render settings are invalid: {exception.Message}"; }
         try { _dosDisplaySettings = DosDisplaySettingsStore.Load(); } catch (IOException exception) { StatusTextBlock.Text = $"DOS display settings could not be read: {exception.Message}"; } catch (UnauthorizedAccessException exception) { StatusTextBlock.Text = $"DOS display settings access failed: {exception.Message}"; } catch (JsonException exception) { StatusTextBlock.Text = $"DOS display settings are invalid: {exception.Message}"; }
         DosDefaultFullscreenCheckBox.IsChecked = _dosDisplaySettings.DefaultFullscreen;
-        AutoConfigureFlycast(saveIfChanged: false);
-        AutoConfigureSupermodel(saveIfChanged: false);
-        AutoConfigureMame(saveIfChanged: false);
-        AutoConfigureDosboxStaging(saveIfChanged: false);
-        AutoConfigureLibretro(saveIfChanged: false);
-        AutoConfigureDolphin(saveIfChanged: false);
-        AutoConfigurePcsx2(saveIfChanged: false);
-        AutoConfigurePpsspp(saveIfChanged: false);
+        AutoConfigureFlycast(showResult: false);
+        AutoConfigureSupermodel(showResult: false);
+        AutoConfigureMame(showResult: false);
+        AutoConfigureDosboxStaging(showResult: false);
+        AutoConfigureLibretro(showResult: false);
+        AutoConfigureDolphin(showResult: false);
+        AutoConfigurePcsx2(showResult: false);
+        AutoConfigurePpsspp(showResult: false);
         RefreshInputStatus();
         UpdateArcadeRenderScaleControls();
         UpdateGameCubeResolutionControl();
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
             PayloadTextBox.Text = probe.Payload.HasValue
                 ? JsonSerializer.Serialize(probe.Payload.Value, IndentedJson)
                 : string.Empty;
-            await LoadGamesAsync(endpoint!, token!, resetSelection: true);
+            await LoadGamesAsync(endpoint!, token!, reset: true);
             StartCoverCacheSynchronization(endpoint!, token!);
             ShowPage("library");
         }

@@ -63,8 +63,8 @@ public sealed partial class MainWindow : Window
         var family = ReferenceEquals(comboBox, NaomiRenderScaleComboBox) ? ArcadeRenderFamily.Naomi
             : ReferenceEquals(comboBox, Naomi2RenderScaleComboBox) ? ArcadeRenderFamily.Naomi2
             : ReferenceEquals(comboBox, Model3RenderScaleComboBox) ? ArcadeRenderFamily.Model3
-            : ArcadeRenderFamily.None;
-        if (family == ArcadeRenderFamily.None)
+            : ArcadeRenderFamily.Unsupported;
+        if (family == ArcadeRenderFamily.Unsupported)
         {
             return;
         }
@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private void UpdateArcadeRenderScaleControls(FolioSpaceGame? game)
+    private void UpdateArcadeRenderScaleControls(FolioSpaceGame? game = null)
     {
         _updatingArcadeRenderScaleSelection = true;
         _updatingModel3DisplayAspectSelection = true;
@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
         statusTextBlock.Text = DescribeArcadeRenderScale(family, scale);
     }
 
-    private void UpdateGameCubeResolutionControl(FolioSpaceGame? game)
+    private void UpdateGameCubeResolutionControl(FolioSpaceGame? game = null)
     {
         _updatingGameCubeResolutionSelection = true;
         try
@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
 
     private static string DescribeModel3DisplayAspect(Model3DisplayAspect aspect) => aspect switch
     {
-        Model3DisplayAspect.Model3_4_3 => "Model 3: original 4:3 fullscreen with side bars",
+        Model3DisplayAspect.Original4By3 => "Model 3: original 4:3 fullscreen with side bars",
         _ => "Model 3: stretched 16:9 fullscreen",
     };
 

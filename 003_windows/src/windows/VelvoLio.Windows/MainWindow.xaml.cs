@@ -95,39 +95,6 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         }
     }
 
-    private async void GameDetailsButton_Click(
-        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
-    {
-        if (!TryGetSelectedGameConnection(
-                out var endpoint, out var token, out var game))
-        {
-            return;
-        }
-
-        try
-        {
-            StatusTextBlock.Text = $"Loading manifest for {game.Title}...";
-            var client = new VelvoLio.FolioSpace.FolioSpaceClient(
-                SharedHttpClient);
-            var manifest = await client.GetGameManifestAsync(
-                endpoint, game.ManifestUrl, token);
-
-            PayloadTextBox.Text = System.Text.Json.JsonSerializer.Serialize(
-                manifest, IndentedJson);
-            StatusTextBlock.Text
-                = $"Loaded manifest for {manifest.Game.Title}. " +
-                $"Entry file: {manifest.EntryFile ?? "(server default)"}.";
-        }
-        catch (System.Net.Http.HttpRequestException exception)
-        {
-            StatusTextBlock.Text = "Manifest request failed: " + exception.Message;
-        }
-        catch (System.Text.Json.JsonException exception)
-        {
-            StatusTextBlock.Text = "Manifest response was invalid: " + exception.Message;
-        }
-    }
-
     private async void LoadManifestButton_Click(
         object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
@@ -612,7 +579,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             ContentStatusTextBlock.Text = StatusTextBlock.Text;
             return false;
         }
-        if (prepared.State == VelvoLio.Launcher.DosArchivePreparationState.Invalid)
+        if (prepared.State == VelvoLio.Launcher.DosArchivePreparationState.Failed)
         {
             StatusTextBlock.Text = prepared.Message;
             ContentStatusTextBlock.Text = prepared.Message;
