@@ -45,8 +45,8 @@ app.MapGet("/api/games", (int? limit, int? offset, string? query, string? platfo
 app.MapGet("/api/games/{id}/manifest", (string id) =>
     Find(id) is { } game ? Results.Ok(Manifest(game)) : NotFound($"Game '{id}' is not in the catalog."));
 
-app.MapGet("/api/games/{id}/files/{name}", (string id, string name) =>
-    Find(id)?.Files.FirstOrDefault(file => Path.GetFileName(file) == name) is { } file
+app.MapGet("/api/games/{id}/files/{**name}", (string id, string name) =>
+    Find(id) is { } game && game.Files.FirstOrDefault(file => PackageName(game, file) == name) is { } file
         ? Results.File(PathOf(file), "application/octet-stream")
         : NotFound($"Game '{id}' has no file '{name}'."));
 
@@ -97,7 +97,12 @@ SampleGame? Find(string id) => Load().Games.FirstOrDefault(game => game.Id == id
 
 string PathOf(string relativePath) => Path.Combine(dataRoot, relativePath);
 
-static string FileUrl(string id, string name) => $"/api/games/{Uri.EscapeDataString(id)}/files/{Uri.EscapeDataString(name)}";
+static string FileUrl(string id, string name)
+    => $"/api/games/{Uri.EscapeDataString(id)}/files/{string.Join('/', name.Split('/').Select(Uri.EscapeDataString))}";
+
+// A file's name in the package: its path relative to the main file's folder, so a disc keeps its track layout.
+static string PackageName(SampleGame game, string file)
+    => Path.GetRelativePath(Path.GetDirectoryName(game.Files[0]) ?? string.Empty, file).Replace('\\', '/');
 
 static string Hash(string path, Func<Stream, byte[]> hash)
 {
@@ -126,9 +131,9 @@ FolioSpaceGameManifest Manifest(SampleGame game)
 {
     var catalogGame = Describe(game);
     var files = game.Files.Select((file, index) => new FolioSpaceManifestFile(
-            Path.GetFileName(file),
+            PackageName(game, file),
             index == 0 ? "entry" : "dependency",
-            FileUrl(game.Id, Path.GetFileName(file)),
+            FileUrl(game.Id, PackageName(game, file)),
             new FileInfo(PathOf(file)).Length,
             "sha256:" + Hash(PathOf(file), SHA256.HashData)))
         .ToArray();

@@ -21,6 +21,9 @@ public sealed class FolioSpaceServerFixture : IAsyncLifetime
 
     public Uri Endpoint { get; private set; } = null!;
 
+    /// <summary>The server's own copy of the sample data, which a test may change and must then restore.</summary>
+    public string DataFolder { get; } = NewDirectory();
+
     public async Task InitializeAsync()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -33,7 +36,17 @@ public sealed class FolioSpaceServerFixture : IAsyncLifetime
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
+        var sample = Path.Combine(AppContext.BaseDirectory, "sample-data");
+        foreach (var file in Directory.EnumerateFiles(sample, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(DataFolder, Path.GetRelativePath(sample, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "FolioSpaceServer.dll"));
+        start.ArgumentList.Add("--data");
+        start.ArgumentList.Add(DataFolder);
         start.ArgumentList.Add("--urls");
         start.ArgumentList.Add(Endpoint.ToString());
         var output = new System.Collections.Concurrent.ConcurrentQueue<string>();
