@@ -90,7 +90,8 @@ public static class DosArchiveWorkspace
             var installDirectory = string.IsNullOrWhiteSpace(dosLaunch?.InstallDirectory)
                 ? profile?.InstallDirectory
                 : dosLaunch.InstallDirectory.Trim();
-            var workspaceRoot = Path.Combine(Path.GetFullPath(cachedContent.DirectoryPath), DosContentWorkspace.ArchiveFolderName, archiveSha1.ToUpperInvariant());
+            var workspaceRoot = Path.Combine(
+                LauncherDataFiles.GameFolder("DOS", game.Id ?? cachedContent.GameId), DosContentWorkspace.ArchiveFolderName, archiveSha1.ToUpperInvariant());
             var drive = Path.Combine(workspaceRoot, DosContentWorkspace.DriveFolderName);
             var installRoot = installDirectory is null ? drive : Path.Combine(drive, installDirectory);
             Extract(archive, entries, workspaceRoot, drive, installRoot, installDirectory ?? string.Empty);

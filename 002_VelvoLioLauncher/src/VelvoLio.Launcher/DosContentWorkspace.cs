@@ -14,8 +14,9 @@ public sealed record DosContentPreparationResult(
 }
 
 /// <summary>
-/// Writable DOS content for DOSBox Staging: a copy of plain DOS files in a <c>.velvolio-dos</c> folder, or for an
-/// extracted archive a generated configuration that mounts its drive C and runs the chosen startup program.
+/// Writable DOS content for DOSBox Staging, in the game's folder under &lt;data root&gt;/DOS: a copy of plain DOS
+/// files in a <c>.velvolio-dos</c> folder, or for an archive extracted into <c>.velvolio-dos-archive</c> a generated
+/// configuration that mounts its drive C and runs the chosen startup program.
 /// </summary>
 public static class DosContentWorkspace
 {
@@ -40,7 +41,7 @@ public static class DosContentWorkspace
     private static DosContentPreparationResult PrepareWritableCopy(CachedGameContent content)
     {
         var source = Path.GetFullPath(content.DirectoryPath);
-        var workspace = Path.Combine(source, WritableFolderName);
+        var workspace = Path.Combine(LauncherDataFiles.GameFolder("DOS", content.GameId), WritableFolderName);
         string Copy(string path)
         {
             var full = Path.GetFullPath(path);

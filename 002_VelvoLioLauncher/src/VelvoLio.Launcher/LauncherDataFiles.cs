@@ -19,6 +19,11 @@ public static class LauncherDataFiles
     public static string UnderDataRoot(params string[] parts)
         => Path.Combine([DolphinRuntimeWorkspace.GetDataRoot(), .. parts]);
 
+    /// <summary>A game's own folder under &lt;data root&gt;/&lt;area&gt;, named from its id.</summary>
+    public static string GameFolder(string area, string? gameId)
+        => Path.GetFullPath(UnderDataRoot(area,
+            "game-" + new string((gameId ?? "unknown").Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray())));
+
     /// <summary>Reads a JSON file; a missing file reads as null.</summary>
     public static T? ReadJson<T>(string path)
         where T : class

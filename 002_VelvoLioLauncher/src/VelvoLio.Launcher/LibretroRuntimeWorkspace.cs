@@ -28,8 +28,7 @@ public static class LibretroRuntimeWorkspace
             ?? throw new ArgumentException("The RetroArch executable has no parent directory.", nameof(executablePath));
         var libretroRoot = Path.GetFullPath(LauncherDataFiles.UnderDataRoot("Libretro"));
         var systemDirectory = Path.Combine(libretroRoot, "system");
-        var gameKey = new string((game.Id ?? "unknown").Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray());
-        var configDirectory = Path.Combine(libretroRoot, "game-" + gameKey);
+        var configDirectory = LauncherDataFiles.GameFolder("Libretro", game.Id);
         var configPath = Path.Combine(configDirectory, "retroarch.cfg");
         var coreOptionsPath = Path.Combine(configDirectory, "core-options.cfg");
 

@@ -80,7 +80,7 @@ public sealed class DosArchiveWorkspaceTests
 
         Assert.Equal(DosArchivePreparationState.Failed, escaped.State);
         Assert.Contains("EVIL.BAT", escaped.Message);
-        Assert.False(Directory.Exists(Path.Combine(escaping.DirectoryPath, ".velvolio-dos-archive")));
+        Assert.False(Directory.Exists(Path.Combine(DataRoot, "DOS", "game-301", ".velvolio-dos-archive", "E5")));
         Assert.Equal(DosArchivePreparationState.Failed, broken.State);
     }
 
