@@ -21,6 +21,8 @@ public static class CacheInventoryScanner
         var root = Path.GetFullPath(cacheRoot);
         var statePath = Path.Combine(root, InventoryFileName);
         var entries = new List<CacheInventoryEntry>();
+        if (!Directory.Exists(root))
+            return new CacheInventoryPaths(string.Empty, statePath);
         foreach (var directory in Directory.EnumerateDirectories(root))
         {
             var indexPath = Path.Combine(directory, GameContentCache.IndexFileName);
@@ -32,7 +34,10 @@ public static class CacheInventoryScanner
         }
 
         if (entries.Count == 0)
+        {
+            File.Delete(statePath);
             return new CacheInventoryPaths(string.Empty, statePath);
+        }
 
         File.WriteAllText(statePath, JsonSerializer.Serialize(entries, GameContentCache.IndexJson));
         return new CacheInventoryPaths(root, statePath);

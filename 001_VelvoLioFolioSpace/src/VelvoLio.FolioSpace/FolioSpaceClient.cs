@@ -119,6 +119,8 @@ public sealed class FolioSpaceClient(HttpClient httpClient)
     private async Task<T> SendAsync<T>(
         HttpMethod method, Uri endpoint, string url, string? token, object? body, CancellationToken cancellationToken)
     {
+        if (endpoint.Scheme is not ("http" or "https"))
+            throw new HttpRequestException($"The FolioSpace endpoint '{endpoint}' is not an HTTP address.");
         using var request = new HttpRequestMessage(method, new Uri(endpoint, url));
         if (!string.IsNullOrEmpty(token))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);

@@ -151,7 +151,9 @@ public sealed class GameContentCache(HttpClient httpClient)
         var archive = ParseChecksum(
             manifest.Game.Sha1 ?? manifest.Files?.FirstOrDefault(file => string.Equals(file.Role, "entry", StringComparison.OrdinalIgnoreCase))?.Checksum,
             manifest.Game.FileName ?? "archive");
-        if (!string.Equals(archive.Value, index.VerifiedMainSha1, StringComparison.OrdinalIgnoreCase))
+        var mainChecksum = index.Files.FirstOrDefault(stamp => stamp.RelativePath == index.MainFile)?.Checksum;
+        if (!string.Equals(archive.Value, index.VerifiedMainSha1, StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(archive.Label, mainChecksum, StringComparison.OrdinalIgnoreCase))
         {
             throw new DosArchiveRevisionChangedException(
                 $"The DOS archive of '{catalogGame.Title}' changed from SHA-1 {index.VerifiedMainSha1} to {archive.Value}.");

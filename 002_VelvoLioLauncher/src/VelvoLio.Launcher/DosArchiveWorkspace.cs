@@ -147,6 +147,8 @@ public static class DosArchiveWorkspace
             }
 
             DescriptorPackageContract.NormalizeSafeRelativePath(path);
+            if (path.Split('/').Any(IsReservedDeviceName))
+                throw new InvalidDataException($"Archive entry '{entry.FullName}' uses a reserved DOS device name.");
             if (!entries.TryAdd(path, entry))
                 throw new InvalidDataException($"Archive entry '{entry.FullName}' is duplicated under case-insensitive comparison.");
             total += entry.Length;
@@ -155,6 +157,14 @@ public static class DosArchiveWorkspace
         }
 
         return entries;
+    }
+
+    private static bool IsReservedDeviceName(string segment)
+    {
+        var name = segment.Split('.')[0].ToUpperInvariant();
+        return name is "CON" or "PRN" or "AUX" or "NUL"
+            || (name.Length == 4 && (name.StartsWith("COM", StringComparison.Ordinal) || name.StartsWith("LPT", StringComparison.Ordinal))
+                && name[3] is >= '1' and <= '9');
     }
 
     /// <summary>Extracts once per archive revision and layout; an earlier extraction holds the game's saves and is kept.</summary>

@@ -20,10 +20,10 @@ public sealed record DosContentPreparationResult(
 /// </summary>
 public static class DosContentWorkspace
 {
-    public const string WritableFolderName = ".velvolio-dos";
-    public const string ArchiveFolderName = ".velvolio-dos-archive";
-    public const string DriveFolderName = "drive_c";
-    public const string GeneratedConfigurationName = "dosbox.generated.conf";
+    internal const string ArchiveFolderName = ".velvolio-dos-archive";
+    internal const string DriveFolderName = "drive_c";
+    private const string WritableFolderName = ".velvolio-dos";
+    private const string GeneratedConfigurationName = "dosbox.generated.conf";
 
     public static DosContentPreparationResult Prepare(CachedGameContent content, DosLaunchContext? dosLaunchContext)
     {
@@ -41,7 +41,9 @@ public static class DosContentWorkspace
     private static DosContentPreparationResult PrepareWritableCopy(CachedGameContent content)
     {
         var source = Path.GetFullPath(content.DirectoryPath);
-        var workspace = Path.Combine(LauncherDataFiles.GameFolder("DOS", content.GameId), WritableFolderName);
+        // One copy per content revision, so re-cached files are never shadowed by an older copy.
+        var workspace = Path.Combine(LauncherDataFiles.GameFolder("DOS", content.GameId), WritableFolderName,
+            content.VerifiedMainSha1?.ToUpperInvariant() ?? "unverified");
         string Copy(string path)
         {
             var full = Path.GetFullPath(path);

@@ -1,6 +1,6 @@
 namespace VelvoLio.Launcher;
 
-public sealed record DosLaunchSelection(string GameId, string ArchiveSha1, string EntryRelativePath);
+internal sealed record DosLaunchSelection(string GameId, string ArchiveSha1, string EntryRelativePath);
 
 /// <summary>
 /// The startup program a player chose for a DOS archive, keyed by game and archive SHA-1 so that a new archive
@@ -10,10 +10,10 @@ public static class DosLaunchSelectionStore
 {
     private static string StorePath => LauncherDataFiles.UnderDataRoot("dos-launch-selections.json");
 
-    public static string? Load(string gameId, string archiveSha1)
+    internal static string? Load(string gameId, string archiveSha1)
         => Read().FirstOrDefault(item => Matches(item, gameId, archiveSha1))?.EntryRelativePath;
 
-    public static void Save(string gameId, string archiveSha1, string entryRelativePath)
+    internal static void Save(string gameId, string archiveSha1, string entryRelativePath)
         => LauncherDataFiles.WriteJson(StorePath,
             Read().Where(item => !Matches(item, gameId, archiveSha1))
                 .Append(new DosLaunchSelection(gameId, archiveSha1, entryRelativePath))

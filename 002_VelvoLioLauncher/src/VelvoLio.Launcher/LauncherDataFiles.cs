@@ -9,7 +9,7 @@ namespace VelvoLio.Launcher;
 /// </summary>
 public static class LauncherDataFiles
 {
-    public static JsonSerializerOptions JsonOptions { get; } = new(JsonSerializerDefaults.Web)
+    private static JsonSerializerOptions JsonOptions { get; } = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true,
         Converters = { new JsonStringEnumConverter() }
@@ -19,10 +19,10 @@ public static class LauncherDataFiles
     public static string UnderDataRoot(params string[] parts)
         => Path.Combine([DolphinRuntimeWorkspace.GetDataRoot(), .. parts]);
 
-    /// <summary>A game's own folder under &lt;data root&gt;/&lt;area&gt;, named from its id.</summary>
-    public static string GameFolder(string area, string? gameId)
+    /// <summary>A game's own folder under &lt;data root&gt;/&lt;area&gt;, named from its id (other characters as _xx).</summary>
+    internal static string GameFolder(string area, string? gameId)
         => Path.GetFullPath(UnderDataRoot(area,
-            "game-" + new string((gameId ?? "unknown").Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray())));
+            "game-" + string.Concat((gameId ?? string.Empty).Select(c => char.IsAsciiLetterOrDigit(c) || c == '-' ? c.ToString() : $"_{(int)c:x2}"))));
 
     /// <summary>Reads a JSON file; a missing file reads as null.</summary>
     public static T? ReadJson<T>(string path)

@@ -56,8 +56,12 @@ public static class LibretroRuntimeWorkspace
         if (core.Platform == "pc98" && IsYuNo(game))
             contentOverride = PrepareYuNoBoot(content, Path.Combine(systemDirectory, "np2kai"), configDirectory, prepare) ?? contentOverride;
 
-        return new LibretroLaunchContext(Path.Combine(runtimeDirectory, "cores", core.FileName), configPath, contentOverride);
+        return new LibretroLaunchContext(GetCorePath(executablePath, core), configPath, contentOverride);
     }
+
+    /// <summary>The core's file in the runtime's cores folder.</summary>
+    internal static string GetCorePath(string executablePath, LibretroCoreDescriptor core)
+        => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(executablePath))!, "cores", core.FileName);
 
     private static bool IsYuNo(FolioSpaceGame game)
         => string.Equals(game.Id, "18611", StringComparison.Ordinal) ||

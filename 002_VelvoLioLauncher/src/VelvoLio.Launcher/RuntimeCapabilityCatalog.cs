@@ -43,8 +43,7 @@ public static class RuntimeCapabilityCatalog
             if (kind == RuntimeKind.Libretro && LibretroCoreCatalog.Resolve(routedGame) is { } core)
             {
                 coreId = GetLibretroCoreId(routedGame)!;
-                var corePath = Path.Combine(
-                    Path.GetDirectoryName(Path.GetFullPath(profile.ExecutablePath))!, "cores", core.FileName);
+                var corePath = LibretroRuntimeWorkspace.GetCorePath(profile.ExecutablePath, core);
                 if (File.Exists(corePath))
                 {
                     await using var stream = File.OpenRead(corePath);

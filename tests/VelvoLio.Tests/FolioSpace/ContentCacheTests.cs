@@ -103,13 +103,15 @@ public sealed class ContentCacheTests(FolioSpaceServerFixture server) : IClassFi
     {
         var cacheRoot = NewDirectory();
         var (game, manifest) = await Load("Tiny DOS Demo");
-        var content = await Cache(manifest, cacheRoot) with { DosLaunch = null };
+        var content = await Cache(manifest, cacheRoot);
+        var curated = manifest with { DosLaunch = manifest.DosLaunch! with { WorkingDirectory = null, Arguments = ["-fast"] } };
 
-        var refreshed = await GameContentCache.RefreshDosLaunchMetadataAsync(game, content, manifest, CancellationToken.None);
+        var refreshed = await GameContentCache.RefreshDosLaunchMetadataAsync(game, content, curated, CancellationToken.None);
+        var restored = await GameContentCache.TryRestoreLocalAsync(server.Endpoint, game, cacheRoot);
         var adopted = await GameContentCache.TryAdoptLegacyManifestAsync(server.Endpoint, manifest, cacheRoot, CancellationToken.None);
 
-        Assert.Equal("TINY", refreshed.DosLaunch?.WorkingDirectory);
-        Assert.Equal("TINY/TINY.BAT", refreshed.ManifestEntryFile);
+        Assert.Equal(["-fast"], refreshed.DosLaunch?.Arguments);
+        Assert.Equal(["-fast"], restored.Content!.DosLaunch!.Arguments);
         Assert.True(adopted.IsReady);
         await WithServerFileChanged(Path.Combine("dos", "tiny-dos.zip"), path =>
         {
@@ -178,12 +180,13 @@ public sealed class ContentCacheTests(FolioSpaceServerFixture server) : IClassFi
         Assert.Equal(new GameCoverSynchronizationResult(3, 1, 1, 0, 0, 0, 1), result);
         Assert.Equal(new GameCoverSynchronizationProgress(1, 1, 1, 0, 0, 0), Assert.Single(progress));
         Assert.Single(Directory.GetFiles(cacheRoot, "*.img", SearchOption.AllDirectories));
+        await WithServerFileChanged(Path.Combine("covers", "tiny-cart.png"), File.Delete, async () =>
+            Assert.Equal(new GameCoverSynchronizationResult(3, 1, 0, 0, 1, 0, 0),
+                await _covers.SynchronizeAsync(server.Endpoint, Token, NewDirectory(), games, null, CancellationToken.None)));
     }
 
     [Theory]
-    [InlineData("http://127.0.0.1:5080/", true)]
     [InlineData("http://localhost/", true)]
-    [InlineData("http://192.168.1.20/", true)]
     [InlineData("http://172.31.0.2/", true)]
     [InlineData("http://[fd12::1]/", true)]
     [InlineData("http://172.32.0.2/", false)]

@@ -54,10 +54,10 @@ public sealed class DosArchiveWorkspaceTests
     [Fact]
     public void Prepare_PrefersTheAuthoritativeManifestEntry()
     {
-        var dosLaunch = new FolioSpaceDosLaunch("curated", "BIN", null, null, null, ["-fast"],
+        var dosLaunch = new FolioSpaceDosLaunch("curated", "DATA", null, null, null, ["-fast"],
             new Dictionary<string, string> { ["F1"] = "Help" });
-        var content = Archive("D4", [("PLAY.BAT", "p"), ("BIN/START.EXE", "s")], dosLaunch, "BIN/START.EXE");
-        DosLaunchSelectionStore.Save("301", "D4", "PLAY.BAT");
+        var content = Archive("D4", [("PLAY.BAT", "p"), ("BIN/START.EXE", "s"), ("DATA/LEVEL.DAT", "d")], dosLaunch, "BIN/START.EXE");
+        DosArchiveWorkspace.SaveSelection("301", "D4", "PLAY.BAT");
 
         var context = DosArchiveWorkspace.Prepare(DosGame, content, allowAutomaticSelection: true).Context!;
 
@@ -65,13 +65,14 @@ public sealed class DosArchiveWorkspaceTests
         Assert.Equal("BIN/START.EXE", context.EntryRelativePath);
         Assert.Equal(["-fast"], context.Arguments);
         Assert.Equal("Help", context.KeymapHints["F1"]);
-        Assert.Equal(Path.GetDirectoryName(context.EntryFilePath), context.WorkingDirectory);
+        Assert.Equal(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(context.EntryFilePath))!, "DATA"), context.WorkingDirectory);
     }
 
     [Fact]
     public void Prepare_RefusesUnsafeOrCorruptArchivesAndExtractsNothing()
     {
         var escaping = Archive("E5", [("PLAY.BAT", "p"), ("../EVIL.BAT", "x")]);
+        var device = Archive("G8", [("PLAY.BAT", "p"), ("AUX.TXT", "x")]);
         var corrupt = Archive("F6", [("PLAY.BAT", "p")]);
         File.WriteAllBytes(corrupt.MainFilePath, [0x50, 0x4B, 0x03, 0x04, 1, 2, 3]);
 
@@ -82,6 +83,7 @@ public sealed class DosArchiveWorkspaceTests
         Assert.Contains("EVIL.BAT", escaped.Message);
         Assert.False(Directory.Exists(Path.Combine(DataRoot, "DOS", "game-301", ".velvolio-dos-archive", "E5")));
         Assert.Equal(DosArchivePreparationState.Failed, broken.State);
+        Assert.Equal(DosArchivePreparationState.Failed, DosArchiveWorkspace.Prepare(DosGame, device, allowAutomaticSelection: true).State);
     }
 
     [Fact]

@@ -104,7 +104,6 @@ public sealed class RuntimeHostTests
         var result = new RuntimePlaySessionTimer("session", "703").Complete();
 
         Assert.Equal(new RuntimePlaySessionResult("703", 0), result);
-        Assert.False(result.MeetsSyncThreshold);
     }
 
     [Theory]

@@ -95,7 +95,7 @@ public sealed class RuntimeLaunchPlannerTests
 
         var (plan, report) = PlanAndCheck(game, Content("104", entry, configuration), RuntimeAutoConfigurator.DiscoverDosboxStaging([executable]));
 
-        var workspace = Path.Combine(DataRoot, "DOS", "game-104", ".velvolio-dos");
+        var workspace = Path.Combine(DataRoot, "DOS", "game-104", ".velvolio-dos", "unverified");
         Assert.Equal(
             ["--fullscreen", "-noprimaryconf", "-nolocalconf", "-conf", Path.Combine(workspace, "dosbox.conf"), Path.Combine(workspace, "GAME.EXE")],
             plan.Arguments);
