@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace VelvoLio.FolioSpace;
@@ -78,7 +77,7 @@ public sealed class GameContentCache(HttpClient httpClient)
                 launchProfile,
                 GetServiceScope(endpoint),
                 manifest.Game);
-            await WriteIndexAsync(gameDirectory, index, cancellationToken);
+            await WriteJsonAsync(Path.Combine(gameDirectory, IndexFileName), index, cancellationToken);
             progress?.Report(new DownloadProgress(manifest.Game.Title ?? string.Empty, Path.GetFileName(entry), 1, 1, ContentPreparationPhase.Ready));
             return ToContent(gameDirectory, index);
         }
@@ -160,7 +159,7 @@ public sealed class GameContentCache(HttpClient httpClient)
         }
 
         index = index with { DosLaunch = manifest.DosLaunch, ManifestEntryFile = manifest.EntryFile, Game = manifest.Game };
-        await WriteIndexAsync(cachedContent.DirectoryPath, index, cancellationToken);
+        await WriteJsonAsync(Path.Combine(cachedContent.DirectoryPath, IndexFileName), index, cancellationToken);
         return ToContent(cachedContent.DirectoryPath, index);
     }
 
@@ -202,11 +201,11 @@ public sealed class GameContentCache(HttpClient httpClient)
         return await JsonSerializer.DeserializeAsync<CacheIndex>(stream, IndexJson, cancellationToken);
     }
 
-    private static async Task WriteIndexAsync(string gameDirectory, CacheIndex index, CancellationToken cancellationToken)
+    /// <summary>Writes through a temporary file so that a reader never sees half a document.</summary>
+    internal static async Task WriteJsonAsync<T>(string path, T value, CancellationToken cancellationToken)
     {
-        var path = Path.Combine(gameDirectory, IndexFileName);
         var temporary = path + ".tmp";
-        await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(index, IndexJson), cancellationToken);
+        await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(value, IndexJson), cancellationToken);
         File.Move(temporary, path, overwrite: true);
     }
 
