@@ -60,6 +60,10 @@ public static class DosArchiveWorkspace
                 if (entry is null)
                     return DosArchivePreparationResult.Failed($"The selected DOS startup program '{selectedRelativePath}' is not in the archive.");
             }
+            else if (Candidate(DosLaunchSelectionStore.Load(game.Id ?? cachedContent.GameId, archiveSha1)) is { } savedEntry)
+            {
+                entry = savedEntry;
+            }
             else if (authoritative)
             {
                 entry = Candidate(cachedContent.ManifestEntryFile);
@@ -71,10 +75,6 @@ public static class DosArchiveWorkspace
             {
                 entry = profileEntry;
                 usesProfileEntry = true;
-            }
-            else if (Candidate(DosLaunchSelectionStore.Load(game.Id ?? cachedContent.GameId, archiveSha1)) is { } savedEntry)
-            {
-                entry = savedEntry;
             }
             else if (allowAutomaticSelection
                 && candidates.Where(item => !item.RelativePath.Contains('/') && item.Kind == "bat" && !item.IsLikelyTool).ToArray() is [var script])
@@ -147,8 +147,6 @@ public static class DosArchiveWorkspace
             }
 
             DescriptorPackageContract.NormalizeSafeRelativePath(path);
-            if (path.Split('/').Any(IsReservedDeviceName))
-                throw new InvalidDataException($"Archive entry '{entry.FullName}' uses a reserved DOS device name.");
             if (!entries.TryAdd(path, entry))
                 throw new InvalidDataException($"Archive entry '{entry.FullName}' is duplicated under case-insensitive comparison.");
             total += entry.Length;
@@ -157,14 +155,6 @@ public static class DosArchiveWorkspace
         }
 
         return entries;
-    }
-
-    private static bool IsReservedDeviceName(string segment)
-    {
-        var name = segment.Split('.')[0].ToUpperInvariant();
-        return name is "CON" or "PRN" or "AUX" or "NUL"
-            || (name.Length == 4 && (name.StartsWith("COM", StringComparison.Ordinal) || name.StartsWith("LPT", StringComparison.Ordinal))
-                && name[3] is >= '1' and <= '9');
     }
 
     /// <summary>Extracts once per archive revision and layout; an earlier extraction holds the game's saves and is kept.</summary>

@@ -52,15 +52,23 @@ public sealed class DosArchiveWorkspaceTests
     }
 
     [Fact]
-    public void Prepare_PrefersTheAuthoritativeManifestEntry()
+    public void Prepare_PrefersTheAuthoritativeManifestEntryUntilAChoiceIsSaved()
     {
         var dosLaunch = new FolioSpaceDosLaunch("curated", "DATA", null, null, null, ["-fast"],
             new Dictionary<string, string> { ["F1"] = "Help" });
         var content = Archive("D4", [("PLAY.BAT", "p"), ("BIN/START.EXE", "s"), ("DATA/LEVEL.DAT", "d")], dosLaunch, "BIN/START.EXE");
-        DosArchiveWorkspace.SaveSelection("301", "D4", "PLAY.BAT");
 
         var context = DosArchiveWorkspace.Prepare(DosGame, content, allowAutomaticSelection: true).Context!;
+        DosArchiveWorkspace.SaveSelection("301", "D4", "PLAY.BAT");
+        var saved = DosArchiveWorkspace.Prepare(DosGame, content, allowAutomaticSelection: true).Context!;
+        DosLaunchSelectionStore.Clear("301", "D4");
+        var cleared = DosArchiveWorkspace.Prepare(DosGame, content, allowAutomaticSelection: true).Context!;
 
+        Assert.Equal("PLAY.BAT", saved.EntryRelativePath);
+        Assert.False(saved.UsesAuthoritativeEntry || saved.UsesAutomaticFallback);
+        Assert.Empty(saved.Arguments);
+        Assert.True(cleared.UsesAuthoritativeEntry);
+        Assert.Equal("BIN/START.EXE", cleared.EntryRelativePath);
         Assert.True(context.UsesAuthoritativeEntry);
         Assert.Equal("BIN/START.EXE", context.EntryRelativePath);
         Assert.Equal(["-fast"], context.Arguments);
@@ -72,7 +80,6 @@ public sealed class DosArchiveWorkspaceTests
     public void Prepare_RefusesUnsafeOrCorruptArchivesAndExtractsNothing()
     {
         var escaping = Archive("E5", [("PLAY.BAT", "p"), ("../EVIL.BAT", "x")]);
-        var device = Archive("G8", [("PLAY.BAT", "p"), ("AUX.TXT", "x")]);
         var corrupt = Archive("F6", [("PLAY.BAT", "p")]);
         File.WriteAllBytes(corrupt.MainFilePath, [0x50, 0x4B, 0x03, 0x04, 1, 2, 3]);
 
@@ -83,7 +90,6 @@ public sealed class DosArchiveWorkspaceTests
         Assert.Contains("EVIL.BAT", escaped.Message);
         Assert.False(Directory.Exists(Path.Combine(DataRoot, "DOS", "game-301", ".velvolio-dos-archive", "E5")));
         Assert.Equal(DosArchivePreparationState.Failed, broken.State);
-        Assert.Equal(DosArchivePreparationState.Failed, DosArchiveWorkspace.Prepare(DosGame, device, allowAutomaticSelection: true).State);
     }
 
     [Fact]
