@@ -116,7 +116,7 @@ public sealed class GameContentCache(HttpClient httpClient)
         string cacheRoot,
         CancellationToken cancellationToken)
     {
-        var lookup = await TryRestoreLocalAsync(endpoint, manifest.Game, cacheRoot, cancellationToken: cancellationToken);
+        var lookup = await TryRestoreAsync(endpoint, manifest.Game, cacheRoot, cancellationToken: cancellationToken);
         if (!lookup.IsReady || lookup.Content is null)
             return lookup;
 

@@ -103,7 +103,9 @@ public sealed class ContentCacheTests(FolioSpaceServerFixture server) : IClassFi
     {
         var cacheRoot = NewDirectory();
         var (game, manifest) = await Load("Tiny DOS Demo");
-        var content = await Cache(manifest, cacheRoot);
+        var content = await _cache.CacheAsync(server.Endpoint, manifest, Token, cacheRoot, null, launchProfile: null, CancellationToken.None);
+        var profileRoot = NewDirectory();
+        await Cache(manifest, profileRoot);
         var curated = manifest with { DosLaunch = manifest.DosLaunch! with { WorkingDirectory = null, Arguments = ["-fast"] } };
 
         var refreshed = await GameContentCache.RefreshDosLaunchMetadataAsync(game, content, curated, CancellationToken.None);
@@ -113,6 +115,7 @@ public sealed class ContentCacheTests(FolioSpaceServerFixture server) : IClassFi
         Assert.Equal(["-fast"], refreshed.DosLaunch?.Arguments);
         Assert.Equal(["-fast"], restored.Content!.DosLaunch!.Arguments);
         Assert.True(adopted.IsReady);
+        Assert.Contains("launch profile", (await GameContentCache.TryAdoptLegacyManifestAsync(server.Endpoint, manifest, profileRoot, CancellationToken.None)).Message);
         await WithServerFileChanged(Path.Combine("dos", "tiny-dos.zip"), path =>
         {
             using var archive = ZipFile.Open(path, ZipArchiveMode.Update);
