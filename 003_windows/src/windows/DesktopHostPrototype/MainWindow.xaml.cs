@@ -446,7 +446,7 @@ public sealed partial class MainWindow
 
     private async void ConfigurePcsx2Button_Click(object sender, RoutedEventArgs e)
     {
-        await ConfigureRuntimeAsync(RuntimeKind.Pcsx2, "PCSX2", new[] { "-fullscreen", "-batch", "-datapath", "{pcsx2DataDirectory}", "{pcsx2Boot}" });
+        await ConfigureRuntimeAsync(RuntimeKind.Pcsx2, "PCSX2", new[] { "-fullscreen", "-batch", "-portable", "{pcsx2Boot}" });
     }
 
     private async void ConfigurePpssppButton_Click(object sender, RoutedEventArgs e)
