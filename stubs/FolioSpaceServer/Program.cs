@@ -150,7 +150,8 @@ FolioSpaceGameManifest Manifest(SampleGame game)
         };
     }
 
-    return new FolioSpaceGameManifest(catalogGame, catalogGame.DownloadUrl!, game.EntryFile ?? catalogGame.FileName!, files, dosLaunch);
+    return new FolioSpaceGameManifest(catalogGame, catalogGame.DownloadUrl!, game.EntryFile ?? (FolioSpaceDosContract.IsArchiveBacked(catalogGame) ? string.Empty : catalogGame.FileName!),
+        files, dosLaunch);
 }
 
 internal sealed record SampleData(string Token, IReadOnlyList<string> Capabilities, IReadOnlyList<SampleGame> Games);
