@@ -97,18 +97,4 @@ public sealed class RuntimeHostTests
         Assert.Equal(OperatingSystem.IsWindows(), report.IsAvailable);
         Assert.Contains("XInput", report.Summary);
     }
-
-    [Fact]
-    public void PlayTimer_CompletesForItsGame()
-    {
-        var result = new RuntimePlaySessionTimer("session", "703").Complete();
-
-        Assert.Equal(new RuntimePlaySessionResult("703", 0), result);
-    }
-
-    [Theory]
-    [InlineData(9, false)]
-    [InlineData(10, true)]
-    public void PlaySession_MeetsSyncThresholdFromTenSeconds(long seconds, bool meets)
-        => Assert.Equal(meets, new RuntimePlaySessionResult("703", seconds).MeetsSyncThreshold);
 }

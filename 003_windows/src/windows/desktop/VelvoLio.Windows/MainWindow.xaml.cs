@@ -178,7 +178,14 @@ public sealed partial class MainWindow : Window
 
     private static string GetPc98FirmwareDirectory()
     {
-        return Path.Combine(DolphinRuntimeWorkspace.GetDataRoot(), "Libretro", "system", "np2kai");
+        var dataRoot = Environment.GetEnvironmentVariable("VELVOLIO_DATA_ROOT");
+        var dataDirectory = string.IsNullOrWhiteSpace(dataRoot)
+            ? Directory.Exists(@"D:\")
+                ? @"D:\EMUData\VelvoLio"
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelvoLio")
+            : dataRoot;
+
+        return Path.Combine(Path.GetFullPath(dataDirectory), "Libretro", "system", "np2kai");
     }
 
     private async void BrowseCacheRootButton_Click(object sender, RoutedEventArgs e)
