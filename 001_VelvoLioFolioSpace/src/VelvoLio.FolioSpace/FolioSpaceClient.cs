@@ -24,8 +24,8 @@ public sealed record CapabilityProbeResult(bool IsSuccess, string Message, JsonE
 }
 
 /// <summary>
-/// The FolioSpace service's HTTP API (paths in the README). Every request carries the token as a bearer token;
-/// relative URLs from the service resolve against the endpoint.
+/// The FolioSpace service's HTTP API (paths in the README). Every request to the endpoint's own scheme, host and port
+/// carries the token as a bearer token; relative URLs from the service resolve against the endpoint.
 /// </summary>
 public sealed class FolioSpaceClient(HttpClient httpClient)
 {
@@ -110,6 +110,10 @@ public sealed class FolioSpaceClient(HttpClient httpClient)
         Uri endpoint, string? gameId, string? token, CancellationToken cancellationToken = default)
         => SendAsync<FolioSpaceGamePlayStats>(HttpMethod.Get, endpoint, GamePath(gameId, "play-stats"), token, null, cancellationToken);
 
+    /// <summary>True when the address has the endpoint's scheme, host and port: only there does the token go.</summary>
+    internal static bool IsServiceAddress(Uri endpoint, Uri address)
+        => Uri.Compare(endpoint, address, UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0;
+
     private static string GamePath(string? gameId, string resource)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(gameId);
@@ -122,7 +126,7 @@ public sealed class FolioSpaceClient(HttpClient httpClient)
         if (endpoint.Scheme is not ("http" or "https"))
             throw new HttpRequestException($"The FolioSpace endpoint '{endpoint}' is not an HTTP address.");
         using var request = new HttpRequestMessage(method, new Uri(endpoint, url));
-        if (!string.IsNullOrEmpty(token))
+        if (!string.IsNullOrEmpty(token) && IsServiceAddress(endpoint, request.RequestUri!))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         if (body is not null)
             request.Content = JsonContent.Create(body, options: JsonOptions);

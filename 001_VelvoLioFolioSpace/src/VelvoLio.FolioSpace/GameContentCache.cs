@@ -40,7 +40,7 @@ public sealed class GameContentCache(HttpClient httpClient)
             foreach (var file in files)
             {
                 var target = DescriptorPackageContract.ResolveSafePath(staging, file.RelativePath);
-                var sha1 = await DownloadAsync(file, token, target, manifest.Game.Title ?? manifest.Game.Id ?? string.Empty, progress, cancellationToken);
+                var sha1 = await DownloadAsync(endpoint, file, token, target, manifest.Game.Title ?? manifest.Game.Id ?? string.Empty, progress, cancellationToken);
                 checksums[file.RelativePath] = file.Checksum.Label;
                 if (ReferenceEquals(file, main)) mainSha1 = sha1;
             }
@@ -335,6 +335,7 @@ public sealed class GameContentCache(HttpClient httpClient)
 
     /// <summary>Downloads one file to its staging path, verifying its size and checksum; returns its SHA-1.</summary>
     private async Task<string> DownloadAsync(
+        Uri endpoint,
         PackageFile file,
         string token,
         string target,
@@ -343,7 +344,8 @@ public sealed class GameContentCache(HttpClient httpClient)
         CancellationToken cancellationToken)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, file.SourceUrl);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (FolioSpaceClient.IsServiceAddress(endpoint, request.RequestUri!))
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
         var total = file.Size is > 0 ? file.Size : response.Content.Headers.ContentLength;

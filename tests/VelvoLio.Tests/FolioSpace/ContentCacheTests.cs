@@ -60,6 +60,8 @@ public sealed class ContentCacheTests(FolioSpaceServerFixture server) : IClassFi
         Assert.True((await GameContentCache.TryRestoreLocalAsync(server.Endpoint, game, cacheRoot, verifyFiles: true)).IsReady);
         var otherService = new UriBuilder(server.Endpoint) { Host = "localhost" }.Uri;
         Assert.Contains("FolioSpace service", (await GameContentCache.TryRestoreLocalAsync(otherService, game, cacheRoot)).Message);
+        var elsewhere = manifest with { Files = [.. manifest.Files!.Select(file => file with { Url = new Uri(otherService, file.Url).ToString() })] };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<HttpRequestException>(() => Cache(elsewhere, NewDirectory()))).StatusCode);
         var registration = Assert.Single(await GameContentCache.GetCachedGameRegistrationsAsync(cacheRoot));
         Assert.Equal((game.Id, GameContentCache.GetServiceScope(server.Endpoint)), (registration.GameId, registration.ServiceScope));
     }
@@ -160,6 +162,9 @@ public sealed class ContentCacheTests(FolioSpaceServerFixture server) : IClassFi
         Assert.Equal("image/png", second.Cover.MediaType);
         Assert.Equal(first.Cover.Bytes, second.Cover.Bytes);
         await Assert.ThrowsAsync<InvalidDataException>(() => _covers.GetOrUpdateAsync(server.Endpoint, notAnImage, Token, cacheRoot, CancellationToken.None));
+        var elsewhere = game with { CoverUrl = new Uri(new UriBuilder(server.Endpoint) { Host = "localhost" }.Uri, game.CoverUrl).ToString() };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<HttpRequestException>(
+            () => _covers.GetOrUpdateAsync(server.Endpoint, elsewhere, Token, cacheRoot, CancellationToken.None))).StatusCode);
         GameCoverCache.Delete(server.Endpoint, game.Id!, cacheRoot);
         await WithServerFileChanged(Path.Combine("covers", "tiny-cart.png"), File.Delete, async () =>
         {

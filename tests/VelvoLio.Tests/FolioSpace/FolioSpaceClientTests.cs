@@ -133,6 +133,10 @@ public sealed class FolioSpaceClientTests(FolioSpaceServerFixture server) : ICla
             var evaluation = ManifestCompatibilityAnalyzer.Evaluate(game, manifest);
             Assert.True(evaluation.State == ManifestCompatibilityState.Ready, string.Join("; ", evaluation.Issues.Select(issue => issue.Message)));
         }
+        var otherHost = new UriBuilder(server.Endpoint) { Host = "localhost" }.Uri;
+        var elsewhere = await Assert.ThrowsAsync<HttpRequestException>(
+            () => _client.GetGameManifestAsync(server.Endpoint, new Uri(otherHost, games[0].ManifestUrl).ToString(), Token));
+        Assert.Equal(HttpStatusCode.Unauthorized, elsewhere.StatusCode);
     }
 
     [Fact]
