@@ -54,7 +54,7 @@ public static class LibretroRuntimeWorkspace
         }
 
         if (core.Platform == "pc98" && IsYuNo(game))
-            contentOverride = PrepareYuNoBoot(content, Path.Combine(systemDirectory, "np2kai"), configDirectory, prepare) ?? contentOverride;
+            contentOverride = PrepareYuNoBoot(contentOverride ?? content.EntryFilePath, Path.Combine(systemDirectory, "np2kai"), configDirectory, prepare) ?? contentOverride;
 
         return new LibretroLaunchContext(GetCorePath(executablePath, core), configPath, contentOverride);
     }
@@ -70,9 +70,9 @@ public static class LibretroRuntimeWorkspace
 
     /// <summary>
     /// Copies the user's DOS boot disk into the game's folder, so the emulator never writes to the shared
-    /// firmware, and writes an NP2kai command file that boots it with the game image as the hard disk.
+    /// firmware, and writes an NP2kai command file that boots it with the game image (extracted from a ZIP) as the hard disk.
     /// </summary>
-    private static string? PrepareYuNoBoot(CachedGameContent content, string firmwareDirectory, string configDirectory, bool prepare)
+    private static string? PrepareYuNoBoot(string hardDiskImage, string firmwareDirectory, string configDirectory, bool prepare)
     {
         var shortcut = Path.Combine(configDirectory, "yuno.cmd");
         var bootDisk = Path.Combine(firmwareDirectory, "dos62_system.fdi");
@@ -82,7 +82,7 @@ public static class LibretroRuntimeWorkspace
             Directory.CreateDirectory(configDirectory);
             if (!File.Exists(privateBootDisk))
                 File.Copy(bootDisk, privateBootDisk);
-            LauncherDataFiles.WriteText(shortcut, $"np2kai \"{privateBootDisk}\" \"{content.EntryFilePath}\"{Environment.NewLine}");
+            LauncherDataFiles.WriteText(shortcut, $"np2kai \"{privateBootDisk}\" \"{hardDiskImage}\"{Environment.NewLine}");
         }
 
         return File.Exists(shortcut) ? shortcut : null;

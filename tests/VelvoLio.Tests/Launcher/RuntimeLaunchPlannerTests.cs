@@ -132,6 +132,20 @@ public sealed class RuntimeLaunchPlannerTests
     }
 
     [Fact]
+    public void Libretro_YuNoZip_BootsTheExtractedHardDiskImage()
+    {
+        var executable = Runtime("retroarch.exe", "cores/np2kai_libretro.dll");
+        WriteFile(Path.Combine(DataRoot, "Libretro", "system", "np2kai"), "dos62_system.fdi", "boot");
+        var entry = WriteZip(NewDirectory(), "yuno.zip", ("YUNO.HDI", "disk"));
+
+        var (plan, _) = PlanAndCheck(Game("18611", "pc98", "yuno.zip"), Content("18611", entry), RuntimeAutoConfigurator.DiscoverLibretro([executable]));
+
+        var configDirectory = Path.Combine(DataRoot, "Libretro", "game-18611");
+        Assert.Equal(Path.Combine(configDirectory, "yuno.cmd"), plan.Arguments[^1]);
+        Assert.Contains($"\"{Path.Combine(configDirectory, "content", "YUNO.HDI")}\"", File.ReadAllText(plan.Arguments[^1]));
+    }
+
+    [Fact]
     public void Dolphin_GameCube_UsesIsolatedUserDirectoryAndResolution()
     {
         var executable = Runtime("Dolphin.exe", "DolphinTool.exe", "Qt6Core.dll", "QtPlugins/platforms/qwindows.dll",
