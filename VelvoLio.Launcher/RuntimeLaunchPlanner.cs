@@ -224,7 +224,7 @@ public sealed class RuntimeLaunchPlanner
             suppressDirectDosEntryArgument);
         if (resolution.Kind == RuntimeKind.Flycast)
         {
-            SetFlycastConfiguration(arguments, "Dreamcast:BiosPath", launchContent.DirectoryPath);
+            SetFlycastConfiguration(arguments, "config:Dreamcast.BiosPath", launchContent.DirectoryPath);
         }
 
         if (resolution.Kind == RuntimeKind.Mame)
@@ -269,7 +269,7 @@ public sealed class RuntimeLaunchPlanner
         if (kind == RuntimeKind.Flycast && family is ArcadeRenderFamily.Naomi or ArcadeRenderFamily.Naomi2)
         {
             var baseHeight = settings.GetScale(family) * 480;
-            SetFlycastConfiguration(arguments, "rend:Resolution", baseHeight.ToString(CultureInfo.InvariantCulture));
+            SetFlycastConfiguration(arguments, "config:rend.Resolution", baseHeight.ToString(CultureInfo.InvariantCulture));
             return;
         }
 

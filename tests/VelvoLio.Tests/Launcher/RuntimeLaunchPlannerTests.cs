@@ -46,7 +46,7 @@ public sealed class RuntimeLaunchPlannerTests
             ArcadeRenderSettings.Default.WithScale(ArcadeRenderFamily.Naomi2, 2));
 
         Assert.Equal(
-            ["-config", "rend:Resolution=960", "-config", "Dreamcast:BiosPath=" + Path.GetDirectoryName(entry), "-config", "window:fullscreen=yes", entry],
+            ["-config", "config:rend.Resolution=960", "-config", "config:Dreamcast.BiosPath=" + Path.GetDirectoryName(entry), "-config", "window:fullscreen=yes", entry],
             plan.Arguments);
         Assert.True(report.CanLaunch, report.Summary);
         Assert.Single(Directory.GetFiles(Path.Combine(Path.GetDirectoryName(executable)!, "mappings"), "*initd_arcade.cfg"));
