@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace VelvoLio.FolioSpace;
 
-public sealed record CacheInventoryPaths(string InstallRoot, string StatePath);
+public sealed record CacheInventoryPaths(string CacheRoot, string InventoryPath);
 
 public sealed record CacheInventoryEntry(string GameId, string? ServiceScope, string? Title, string Directory, int FileCount, long Bytes);
 
@@ -19,10 +19,10 @@ public static class CacheInventoryScanner
             throw new ArgumentException($"'{cacheRoot}' is not a full folder path.", nameof(cacheRoot));
 
         var root = Path.GetFullPath(cacheRoot);
-        var statePath = Path.Combine(root, InventoryFileName);
+        var inventoryPath = Path.Combine(root, InventoryFileName);
         var entries = new List<CacheInventoryEntry>();
         if (!Directory.Exists(root))
-            return new CacheInventoryPaths(string.Empty, statePath);
+            return new CacheInventoryPaths(string.Empty, inventoryPath);
         foreach (var directory in Directory.EnumerateDirectories(root))
         {
             var indexPath = Path.Combine(directory, GameContentCache.IndexFileName);
@@ -35,11 +35,11 @@ public static class CacheInventoryScanner
 
         if (entries.Count == 0)
         {
-            File.Delete(statePath);
-            return new CacheInventoryPaths(string.Empty, statePath);
+            File.Delete(inventoryPath);
+            return new CacheInventoryPaths(string.Empty, inventoryPath);
         }
 
-        File.WriteAllText(statePath, JsonSerializer.Serialize(entries, GameContentCache.IndexJson));
-        return new CacheInventoryPaths(root, statePath);
+        File.WriteAllText(inventoryPath, JsonSerializer.Serialize(entries, GameContentCache.IndexJson));
+        return new CacheInventoryPaths(root, inventoryPath);
     }
 }

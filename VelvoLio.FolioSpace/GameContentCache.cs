@@ -248,8 +248,8 @@ public sealed class GameContentCache(HttpClient httpClient)
         }
 
         var content = ToContent(gameDirectory, index);
-        var descriptor = DescriptorPackageContract.ValidateCachedPackage(content.EntryFilePath);
-        return descriptor.IsComplete ? CachedGameContentLookup.Ready(content) : CachedGameContentLookup.NotReady(descriptor.Message);
+        var validation = DescriptorPackageContract.ValidateCachedPackage(content.EntryFilePath);
+        return validation.IsComplete ? CachedGameContentLookup.Ready(content) : CachedGameContentLookup.NotReady(validation.Message);
     }
 
     private static CachedGameContent ToContent(string gameDirectory, CacheIndex index)

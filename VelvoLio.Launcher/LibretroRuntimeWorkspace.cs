@@ -74,7 +74,7 @@ public static class LibretroRuntimeWorkspace
     /// </summary>
     private static string? PrepareYuNoBoot(string hardDiskImage, string firmwareDirectory, string configDirectory, bool prepare)
     {
-        var shortcut = Path.Combine(configDirectory, "yuno.cmd");
+        var commandFile = Path.Combine(configDirectory, "yuno.cmd");
         var bootDisk = Path.Combine(firmwareDirectory, "dos62_system.fdi");
         if (prepare && File.Exists(bootDisk))
         {
@@ -82,10 +82,10 @@ public static class LibretroRuntimeWorkspace
             Directory.CreateDirectory(configDirectory);
             if (!File.Exists(privateBootDisk))
                 File.Copy(bootDisk, privateBootDisk);
-            LauncherDataFiles.WriteText(shortcut, $"np2kai \"{privateBootDisk}\" \"{hardDiskImage}\"{Environment.NewLine}");
+            LauncherDataFiles.WriteText(commandFile, $"np2kai \"{privateBootDisk}\" \"{hardDiskImage}\"{Environment.NewLine}");
         }
 
-        return File.Exists(shortcut) ? shortcut : null;
+        return File.Exists(commandFile) ? commandFile : null;
     }
 
     /// <summary>Extracts the first entry whose extension the core accepts (other than archives) beside the config.</summary>

@@ -239,7 +239,7 @@ public static class RuntimeAutoConfigurator
         IReadOnlyList<string> arguments,
         IEnumerable<string> candidatePaths)
     {
-        var checked_ = new List<string>();
+        var checkedPaths = new List<string>();
         foreach (var raw in candidatePaths)
         {
             if (string.IsNullOrWhiteSpace(raw))
@@ -248,9 +248,9 @@ public static class RuntimeAutoConfigurator
             string exe;
             try { exe = Path.GetFullPath(Environment.ExpandEnvironmentVariables(raw)); }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
-            if (checked_.Contains(exe, StringComparer.OrdinalIgnoreCase))
+            if (checkedPaths.Contains(exe, StringComparer.OrdinalIgnoreCase))
                 continue;
-            checked_.Add(exe);
+            checkedPaths.Add(exe);
 
             if (!File.Exists(exe))
                 continue;
@@ -261,12 +261,12 @@ public static class RuntimeAutoConfigurator
 
             return RuntimeDiscoveryResult.Success(
                 new RuntimeProfile(kind, exe, executableDirectory, arguments),
-                checked_,
+                checkedPaths,
                 $"Detected {displayName}: {exe}");
         }
 
         return RuntimeDiscoveryResult.NotFound(
-            checked_,
+            checkedPaths,
             $"{displayName} was not found in the configured, bundled, or project build locations.");
     }
 

@@ -607,10 +607,10 @@ public static class RuntimePrerequisiteDiagnostics
         if (core.Platform == "neogeo")
         {
             var dependencyBios = FindPreparedDependency(cachedContent, "neogeo.zip");
-            var configDirectory = ResolveSharedLibretroSystemDirectory(configArgument);
-            var sharedBios = configDirectory is null
+            var systemDirectory = ResolveSharedLibretroSystemDirectory(configArgument);
+            var sharedBios = systemDirectory is null
                 ? null
-                : Path.Combine(configDirectory, "fbneo", "neogeo.zip");
+                : Path.Combine(systemDirectory, "fbneo", "neogeo.zip");
             dependencyBios ??= sharedBios is not null && IsNonEmptyFile(sharedBios)
                 ? sharedBios
                 : null;
@@ -797,9 +797,9 @@ public static class RuntimePrerequisiteDiagnostics
                 $"Place legally dumped files in {systemDirectory}.")
             : RuntimeDiagnosticItem.Info("Required user-supplied NP2kai firmware is ready in " + systemDirectory + "."));
 
-        var sourceName = new string(game.Title.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+        var normalizedTitle = new string(game.Title.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
         if (string.Equals(game.Id, "18611", StringComparison.Ordinal) ||
-            sourceName.Contains("yuno", StringComparison.Ordinal))
+            normalizedTitle.Contains("yuno", StringComparison.Ordinal))
         {
             var bootDisk = Path.Combine(systemDirectory, "dos62_system.fdi");
             if (!IsNonEmptyFile(bootDisk))

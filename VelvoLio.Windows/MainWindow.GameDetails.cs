@@ -298,7 +298,7 @@ public sealed partial class MainWindow : Window
 
     private async Task LoadGamePlayStatsAsync(FolioSpaceGame game)
     {
-        if (!TryGetConnection(out var endpoint, out var platformToken))
+        if (!TryGetConnection(out var endpoint, out var token))
         {
             PlayStatsTextBlock.Text = "连接 FolioSpace 后可读取游玩统计。";
             return;
@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var statistics = await new FolioSpaceClient(SharedHttpClient)
-                .GetGamePlayStatsAsync(endpoint, game.Id, platformToken, cancellation.Token);
+                .GetGamePlayStatsAsync(endpoint, game.Id, token, cancellation.Token);
             cancellation.Token.ThrowIfCancellationRequested();
             if (GamesListView.SelectedItem is not FolioSpaceGame selected || !string.Equals(selected.Id, game.Id, StringComparison.Ordinal))
             {
@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window
             ContentStatusTextBlock.Text = "Choose an absolute ROM cache location first.";
             return;
         }
-        if (!TryGetConnection(out var endpoint, out var platformToken))
+        if (!TryGetConnection(out var endpoint, out var token))
         {
             ContentStatusTextBlock.Text = "连接 FolioSpace 后可检查本地内容。";
             return;
@@ -489,7 +489,7 @@ public sealed partial class MainWindow : Window
             CoverStatusTextBlock.Text = "已加载 " + game.Title + " 的封面。";
             return;
         }
-        if (!TryGetCoverCacheContext(out var endpoint, out var platformToken, out var cacheRoot))
+        if (!TryGetCoverCacheContext(out var endpoint, out var token, out var cacheRoot))
         {
             CoverStatusTextBlock.Text = "封面缓存位置或 FolioSpace 地址无效。";
             return;
@@ -503,7 +503,7 @@ public sealed partial class MainWindow : Window
             var result = await _coverCache.GetOrUpdateAsync(
                 endpoint,
                 game,
-                platformToken,
+                token,
                 cacheRoot,
                 cancellation.Token);
             var coverBytes = result.Cover.Bytes;

@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 : await VelvoLio.FolioSpace.GameContentCache.TryRestoreAsync(
                     endpoint, effectiveGame, cacheRoot,
                     launchSelection.Profile, cancellation.Token);
-            if (existingContentLookup.IsReady && existingContentLookup.Content is { } existingContent)
+            if (existingContentLookup.IsReady && existingContentLookup.Content is { } content)
             {
                 StatusTextBlock.Text
                     = launchSelection.Profile is null
@@ -264,8 +264,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                     && startAfterPreparation
                     && VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game))
                 {
-                    (effectiveGame, existingContent) = await RefreshDosLaunchForStartAsync(
-                        endpoint, token, game, existingContent, cacheRoot,
+                    (effectiveGame, content) = await RefreshDosLaunchForStartAsync(
+                        endpoint, token, game, content, cacheRoot,
                         cancellation.Token);
                 }
             }
@@ -276,7 +276,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                     ? $"正在按旧版清单准备《{game.Title}》…" : $"正在按运行配置 {launchSelection.Profile.LaunchProfileId} r{launchSelection.Profile.ProfileRevision} 准备《{game.Title}》…";
                 var progress = new System.Progress<
                     VelvoLio.FolioSpace.DownloadProgress>(UpdateDownloadProgress);
-                existingContent = await _contentCache.CacheAsync(
+                content = await _contentCache.CacheAsync(
                     endpoint,
                     manifest,
                     token,
@@ -288,14 +288,14 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             }
 
             cancellation.Token.ThrowIfCancellationRequested();
-            _cachedContentByGameId[game.Id] = existingContent;
+            _cachedContentByGameId[game.Id] = content;
             _dosLaunchContextByGameId.Remove(game.Id);
             PayloadTextBox.Text = System.Text.Json.JsonSerializer.Serialize(
-                existingContent,
+                content,
                 IndentedJson);
             StatusTextBlock.Text
                 = $"Content ready for {effectiveGame.Title}. " +
-                $"Entry file: {existingContent.EntryFilePath}";
+                $"Entry file: {content.EntryFilePath}";
             ContentStatusTextBlock.Text = "本地内容完整，已通过大小与校验值检查。";
             PrepareRuntimeButton.IsEnabled = true;
             ChangeDosStartupButton.IsEnabled = VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(effectiveGame);
@@ -304,7 +304,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             if (startAfterPreparation)
                 await PrepareAndStartRuntimeAsync(
                     effectiveGame,
-                    existingContent);
+                    content);
         }
         catch (VelvoLio.FolioSpace.FolioSpaceLaunchProfileUnavailableException exception)
         {

@@ -246,11 +246,11 @@ public sealed partial class MainWindow : Window
                 RefreshInputStatus(selected);
             }
 
-            StatusTextBlock.Text = string.IsNullOrWhiteSpace(paths.InstallRoot)
+            StatusTextBlock.Text = string.IsNullOrWhiteSpace(paths.CacheRoot)
                 ? "No game folders were found under that location."
-                : "Cache ready at " + paths.InstallRoot + ".";
-            PayloadTextBox.Text = File.Exists(paths.StatePath)
-                ? await File.ReadAllTextAsync(paths.StatePath)
+                : "Cache ready at " + paths.CacheRoot + ".";
+            PayloadTextBox.Text = File.Exists(paths.InventoryPath)
+                ? await File.ReadAllTextAsync(paths.InventoryPath)
                 : "Fresh installation — no content inventory yet.";
         }
         catch (ArgumentException ex)

@@ -141,9 +141,9 @@ public sealed class ContentCacheTests(FolioSpaceServerFixture server) : IClassFi
         var paths = CacheInventoryScanner.Scan(cacheRoot);
         WriteFile(cacheRoot, Path.Combine("broken", ".velvolio-cache.json"), "{ not json");
 
-        Assert.Equal(string.Empty, empty.InstallRoot);
-        Assert.Equal(cacheRoot, paths.InstallRoot);
-        Assert.Contains("\"gameId\": \"101\"", File.ReadAllText(paths.StatePath));
+        Assert.Equal(string.Empty, empty.CacheRoot);
+        Assert.Equal(cacheRoot, paths.CacheRoot);
+        Assert.Contains("\"gameId\": \"101\"", File.ReadAllText(paths.InventoryPath));
         Assert.ThrowsAny<JsonException>(() => CacheInventoryScanner.Scan(cacheRoot));
     }
 
