@@ -25,10 +25,10 @@ public partial class App : Application
         MainWindow.Activate();
         ResizeAndCenterMainWindow(MainWindow);
         var titleBar = MainWindow.AppWindow.TitleBar;
-        titleBar.BackgroundColor = global::Windows.UI.Color.FromArgb(255, 251, 250, 247);
-        titleBar.ForegroundColor = global::Windows.UI.Color.FromArgb(255, 31, 31, 31);
-        titleBar.ButtonBackgroundColor = global::Windows.UI.Color.FromArgb(255, 251, 250, 247);
-        titleBar.ButtonForegroundColor = global::Windows.UI.Color.FromArgb(255, 31, 31, 31
+        titleBar.BackgroundColor = Color.FromArgb(255, 251, 250, 247);
+        titleBar.ForegroundColor = Color.FromArgb(255, 31, 31, 31);
+        titleBar.ButtonBackgroundColor = Color.FromArgb(255, 251, 250, 247);
+        titleBar.ButtonForegroundColor = Color.FromArgb(255, 31, 31, 31
         );
     }
 

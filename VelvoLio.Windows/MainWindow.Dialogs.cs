@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task ChooseRuntimeAsync(RuntimeKind kind, IReadOnlyList<string> arguments, string displayName)
+    private async Task ConfigureRuntimeAsync(RuntimeKind kind, string displayName, IReadOnlyList<string> arguments)
     {
         var picker = new FileOpenPicker { FileTypeFilter = { ".exe" } };
         InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
@@ -173,22 +173,5 @@ public sealed partial class MainWindow : Window
             DefaultButton = ContentDialogButton.Primary
         };
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
-    }
-
-    private static async Task<BitmapImage?> LoadBitmapAsync(byte[] bytes, CancellationToken cancellationToken)
-    {
-        using var stream = new InMemoryRandomAccessStream();
-        using (var writer = new DataWriter(stream))
-        {
-            writer.WriteBytes(bytes);
-            await writer.StoreAsync();
-            writer.DetachStream();
-        }
-        stream.Seek(0);
-
-        var bitmap = new BitmapImage();
-        await bitmap.SetSourceAsync(stream);
-        cancellationToken.ThrowIfCancellationRequested();
-        return bitmap;
     }
 }

@@ -203,7 +203,7 @@ public sealed partial class MainWindow : Window
             SetConnectionState(true, "已连接 " + endpoint.Authority);
             StatusTextBlock.Text = reset && page.Total == 0 &&
                 platform is not null &&
-                Launcher.PlatformFilterCatalog.IsCpsFamily(platform)
+                PlatformFilterCatalog.IsCpsFamily(platform)
                 ? "服务端目录尚未发布 " + platform.ToUpperInvariant() +
                   " 分类；客户端已发送正确过滤值，但接口返回 0 条。"
                 : platform is null

@@ -484,7 +484,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             var prepared = PrepareRuntime(game, cachedContent);
             if (prepared)
             {
-                prepared = await ConfirmLaunchAsync(game);
+                prepared = await ConfirmLaunchAfterDegradedProbeAsync(game);
             }
             if (prepared)
             {

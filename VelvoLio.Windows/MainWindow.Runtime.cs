@@ -74,8 +74,6 @@ public sealed partial class MainWindow
         }
     }
 
-    private Task<bool> ConfirmLaunchAsync(FolioSpaceGame game) => ConfirmLaunchAfterDegradedProbeAsync(game);
-
     private static Grid CreateLaunchCheckRow(string label, string value, bool ready)
     {
         var grid = new Grid
@@ -119,7 +117,7 @@ public sealed partial class MainWindow
         CachedGameContent cachedContent,
         out string message)
     {
-        var plan = RuntimeLaunchPlanner.CreatePlan(game, cachedContent, RuntimeProfileStore.Load(), false, null, null, null, null, true);
+        var plan = RuntimeLaunchPlanner.CreatePlan(game, cachedContent, RuntimeProfileStore.Load());
         var diagnostics = RuntimePrerequisiteDiagnostics.Evaluate(game, cachedContent, plan);
         message = diagnostics.Summary;
         return plan.IsReady && diagnostics.CanLaunch;
@@ -232,7 +230,7 @@ public sealed partial class MainWindow
             StatusTextBlock.Text = $"Runtime recovery journal could not be read: {exception.Message}";
             return;
         }
-        catch (System.Text.Json.JsonException exception)
+        catch (JsonException exception)
         {
             StatusTextBlock.Text = $"Runtime recovery journal is invalid: {exception.Message}";
             return;
@@ -338,7 +336,7 @@ public sealed partial class MainWindow
         {
             PlayStatsTextBlock.Text = playSession.MeetsSyncThreshold
                 ? $"Local session: {FormatDuration(playSession.AccumulatedSeconds)}. Server write-back is disabled until the PUT payload is confirmed."
-                : $"Local session: {FormatDuration(playSession.AccumulatedSeconds)}; below the {10}-second sync threshold.";
+                : $"Local session: {FormatDuration(playSession.AccumulatedSeconds)}; below the 10-second sync threshold.";
         }
     }
 
@@ -378,7 +376,7 @@ public sealed partial class MainWindow
             return null;
         }
         catch (Exception exception) when (exception is IOException or
-            System.Text.Json.JsonException or UnauthorizedAccessException)
+            JsonException or UnauthorizedAccessException)
         {
             return exception.Message;
         }
@@ -453,9 +451,6 @@ public sealed partial class MainWindow
     {
         await ConfigureRuntimeAsync(RuntimeKind.Ppsspp, "PPSSPP", new[] { "--fullscreen", "--pause-menu-exit", "{entryFile}" });
     }
-
-    private Task ConfigureRuntimeAsync(RuntimeKind kind, string displayName, IReadOnlyList<string> arguments)
-        => ChooseRuntimeAsync(kind, arguments, displayName);
 
     private void DetectFlycastButton_Click(object sender, RoutedEventArgs e) => AutoConfigureFlycast(showResult: true);
     private void DetectSupermodelButton_Click(object sender, RoutedEventArgs e) => AutoConfigureSupermodel(showResult: true);
@@ -539,7 +534,7 @@ public sealed partial class MainWindow
         {
             StatusTextBlock.Text = $"System check could not access the runtime profile: {exception.Message}";
         }
-        catch (System.Text.Json.JsonException exception)
+        catch (JsonException exception)
         {
             StatusTextBlock.Text = $"Runtime profile is invalid: {exception.Message}";
         }

@@ -164,7 +164,7 @@ public sealed partial class MainWindow : Window
             StatusTextBlock.Text = "已打开 PC-98 固件目录：" + folder;
         }
         catch (Exception ex) when (
-            ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+            ex is IOException or UnauthorizedAccessException or Win32Exception)
         {
             StatusTextBlock.Text = "无法打开 PC-98 固件目录：" + ex.Message;
         }
@@ -186,43 +186,6 @@ public sealed partial class MainWindow : Window
             : dataRoot;
 
         return Path.Combine(Path.GetFullPath(dataDirectory), "Libretro", "system", "np2kai");
-    }
-
-    private async void BrowseCacheRootButton_Click(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            var picker = new FolderPicker();
-            picker.FileTypeFilter.Add("*");
-
-            var initialFolder = string.IsNullOrWhiteSpace(CacheRootTextBox.Text)
-                ? GetDefaultCacheRoot()
-                : CacheRootTextBox.Text;
-            if (Directory.Exists(initialFolder))
-            {
-                picker.SuggestedStartLocation = PickerLocationId.ComputerFolder;
-            }
-
-            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-            var folder = await picker.PickSingleFolderAsync();
-            if (folder is not null)
-            {
-                CacheRootTextBox.Text = folder.Path;
-                SavePreferences();
-            }
-        }
-        catch (ArgumentOutOfRangeException ex)
-        {
-            StatusTextBlock.Text = "The selected folder location is invalid: " + ex.Message;
-        }
-        catch (InvalidOperationException ex)
-        {
-            StatusTextBlock.Text = "Folder picker failed: " + ex.Message;
-        }
-        catch (ArgumentException ex)
-        {
-            StatusTextBlock.Text = "The selected folder path is invalid: " + ex.Message;
-        }
     }
 
     private async void RebindCacheButton_Click(object sender, RoutedEventArgs e)
