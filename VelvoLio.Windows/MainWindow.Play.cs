@@ -1,40 +1,48 @@
+using System.ComponentModel;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Text.Json;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Media.Imaging;
+using VelvoLio.FolioSpace;
+using VelvoLio.Launcher;
+using VelvoLio.Windows.Security;
+using Windows.Storage.Streams;
+
 namespace VelvoLio.Windows;
 
-public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
+public sealed partial class MainWindow : Window
 {
-    private string GetCoverCacheKey(VelvoLio.FolioSpace.FolioSpaceGame game)
+    private string GetCoverCacheKey(FolioSpaceGame game)
     {
         var endpoint = EndpointTextBox.Text?.Trim().TrimEnd('/') ?? string.Empty;
         return $"{endpoint}\n{game.Id}\n{game.CoverUrl?.Trim()}";
     }
 
-    private async System.Threading.Tasks.Task SetCoverSourceAsync(
-        byte[] bytes, System.Threading.CancellationToken cancellationToken)
+    private async Task SetCoverSourceAsync(
+        byte[] bytes, CancellationToken cancellationToken)
     {
         GameCoverImage.Source
             = await CreateBitmapImageAsync(bytes, cancellationToken);
     }
 
-    private static async System.Threading.Tasks.Task<
-        Microsoft.UI.Xaml.Media.Imaging.BitmapImage> CreateBitmapImageAsync(
-            byte[] bytes, System.Threading.CancellationToken cancellationToken)
+    private static async Task<BitmapImage> CreateBitmapImageAsync(
+        byte[] bytes, CancellationToken cancellationToken)
     {
-        using var stream = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
-        await stream.WriteAsync(System.Runtime.InteropServices.WindowsRuntime
-            .WindowsRuntimeBuffer.Create(bytes, 0, bytes.Length, bytes.Length));
+        using var stream = new InMemoryRandomAccessStream();
+        await stream.WriteAsync(WindowsRuntimeBuffer.Create(bytes, 0, bytes.Length, bytes.Length));
         cancellationToken.ThrowIfCancellationRequested();
         stream.Seek(0);
-        var image = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+        var image = new BitmapImage();
         await image.SetSourceAsync(stream);
         cancellationToken.ThrowIfCancellationRequested();
         return image;
     }
 
     private bool TryGetConnectionSilently(
-        out System.Uri endpoint, out string token)
+        out Uri endpoint, out string token)
     {
-        if (!System.Uri.TryCreate(
-                EndpointTextBox.Text, System.UriKind.Absolute, out endpoint)
+        if (!Uri.TryCreate(
+                EndpointTextBox.Text, UriKind.Absolute, out endpoint)
             || endpoint is null)
         {
             endpoint = null;
@@ -47,11 +55,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         {
             try
             {
-                token = VelvoLio.Windows.Security.WindowsCredentialStore
+                token = WindowsCredentialStore
                     .ReadFolioSpaceToken(endpoint) ?? string.Empty;
                 TokenPasswordBox.Password = token;
             }
-            catch (System.ComponentModel.Win32Exception)
+            catch (Win32Exception)
             {
                 // Opening the artwork cache must not demand a vault password.
                 return false;
@@ -61,7 +69,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     private bool TryGetCoverCacheContext(
-        out System.Uri endpoint, out string token, out string cacheRoot)
+        out Uri endpoint, out string token, out string cacheRoot)
     {
         if (!TryGetConnectionSilently(out endpoint, out token))
         {
@@ -70,33 +78,33 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         }
         var root = CacheRootTextBox.Text?.Trim();
         if (string.IsNullOrWhiteSpace(root)
-            || !System.IO.Path.IsPathFullyQualified(root))
+            || !Path.IsPathFullyQualified(root))
         {
             cacheRoot = string.Empty;
             return false;
         }
-        cacheRoot = System.IO.Path.GetFullPath(root);
+        cacheRoot = Path.GetFullPath(root);
         return true;
     }
 
     private static void TryDeleteCachedCover(
-        System.Uri endpoint, string gameId, string cacheRoot)
+        Uri endpoint, string gameId, string cacheRoot)
     {
         try
         {
-            VelvoLio.FolioSpace.GameCoverCache.Delete(endpoint, gameId, cacheRoot);
+            GameCoverCache.Delete(endpoint, gameId, cacheRoot);
         }
-        catch (System.IO.IOException)
+        catch (IOException)
         {
             // A stale temporary cover can be replaced on the next successful load.
         }
-        catch (System.UnauthorizedAccessException)
+        catch (UnauthorizedAccessException)
         {
         }
     }
 
     private async void LoadManifestButton_Click(
-        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        object sender, RoutedEventArgs e)
     {
         if (!TryGetSelectedGameConnection(
                 out var endpoint, out var token, out var game))
@@ -107,38 +115,38 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         try
         {
             StatusTextBlock.Text = $"Loading manifest for {game.Title}...";
-            var client = new VelvoLio.FolioSpace.FolioSpaceClient(
+            var client = new FolioSpaceClient(
                 SharedHttpClient);
             var manifest = await client.GetGameManifestAsync(
                 endpoint, game.ManifestUrl, token);
 
-            PayloadTextBox.Text = System.Text.Json.JsonSerializer.Serialize(
+            PayloadTextBox.Text = JsonSerializer.Serialize(
                 manifest, IndentedJson);
             StatusTextBlock.Text
                 = $"Loaded manifest for {manifest.Game.Title}. " +
                 $"Entry file: {manifest.EntryFile ?? "(server default)"}.";
         }
-        catch (System.Net.Http.HttpRequestException exception)
+        catch (HttpRequestException exception)
         {
             StatusTextBlock.Text = "Manifest request failed: " + exception.Message;
         }
-        catch (System.Text.Json.JsonException exception)
+        catch (JsonException exception)
         {
             StatusTextBlock.Text = "Manifest response was invalid: " + exception.Message;
         }
     }
 
     private async void CacheGameButton_Click(
-        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        object sender, RoutedEventArgs e)
     {
         await PrepareSelectedGameAsync(startAfterPreparation: false);
     }
 
     private async void PlayGameButton_Click(
-        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        object sender, RoutedEventArgs e)
     {
         if (GamesListView.SelectedItem
-                is VelvoLio.FolioSpace.FolioSpaceGame selectedGame
+                is FolioSpaceGame selectedGame
             && IsPc98Game(selectedGame)
             && _preparedDiagnostics is
                 {
@@ -147,7 +155,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 }
             && summary.StartsWith(
                 "NP2kai requires user-supplied PC-98 firmware before launch.",
-                System.StringComparison.Ordinal))
+                StringComparison.Ordinal))
         {
             OpenPc98FirmwareFolder();
             return;
@@ -156,7 +164,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         await PrepareSelectedGameAsync(startAfterPreparation: true);
     }
 
-    private async System.Threading.Tasks.Task PrepareSelectedGameAsync(
+    private async Task PrepareSelectedGameAsync(
         bool startAfterPreparation)
     {
         if (!TryGetSelectedGameConnection(out var endpoint, out var token, out var game))
@@ -174,8 +182,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 = "Another content preparation is still stopping. Try again in a moment.";
             return;
         }
-        var cancellation = new System.Threading.CancellationTokenSource();
-        VelvoLio.FolioSpace.FolioSpaceGameResolveRequest attemptedResolveRequest = null;
+        var cancellation = new CancellationTokenSource();
+        FolioSpaceGameResolveRequest? attemptedResolveRequest = null;
         _contentPreparationCancellation = cancellation;
         CacheGameButton.IsEnabled = false;
         PlayGameButton.IsEnabled = false;
@@ -190,7 +198,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 return;
 
             StatusTextBlock.Text = $"正在校验《{game.Title}》的本地内容…";
-            var localLookup = await VelvoLio.FolioSpace.GameContentCache
+            var localLookup = await GameContentCache
                 .TryRestoreLocalAsync(
                     endpoint, game, cacheRoot, verifyFiles: true,
                     cancellation.Token);
@@ -201,13 +209,13 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 _cachedContentByGameId[game.Id] = local;
                 _dosLaunchContextByGameId.Remove(game.Id);
                 PayloadTextBox.Text
-                    = System.Text.Json.JsonSerializer.Serialize(local, IndentedJson);
+                    = JsonSerializer.Serialize(local, IndentedJson);
                 StatusTextBlock.Text = $"已使用本机验证缓存：《{(local.Game ?? game).Title}》。";
                 ContentStatusTextBlock.Text = "本地内容完整，无需连接服务端即可启动。";
                 PrepareRuntimeButton.IsEnabled = true;
                 ChangeDosStartupButton.IsEnabled
                     = ResetDosStartupButton.IsEnabled
-                    = VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(
+                    = FolioSpaceDosContract.IsArchiveBacked(
                         local.Game ?? game);
                 DownloadsStatusTextBlock.Text = $"《{(local.Game ?? game).Title}》本地内容已就绪。";
                 if (startAfterPreparation)
@@ -217,20 +225,20 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             }
 
             StatusTextBlock.Text = $"正在为《{game.Title}》协商兼容运行配置…";
-            var client = new VelvoLio.FolioSpace.FolioSpaceClient(SharedHttpClient);
+            var client = new FolioSpaceClient(SharedHttpClient);
             InvalidateCapabilitiesIfSessionChanged(endpoint, token);
             var capabilities = await client.ProbeAsync(endpoint, token, cancellation.Token);
             if (!capabilities.IsSuccess)
-                throw new System.Net.Http.HttpRequestException(capabilities.Message);
+                throw new HttpRequestException(capabilities.Message);
             _supportsDosArchiveLaunch = capabilities
                 .SupportsCapability("dosArchiveLaunchV1");
             _supportsGameLaunchResolver = capabilities
                 .SupportsCapability("gameLaunchResolver");
 
-            var resolveRequest = await VelvoLio.Launcher.RuntimeCapabilityCatalog
+            var resolveRequest = await RuntimeCapabilityCatalog
                 .CreateResolveRequestAsync(
                     game,
-                    VelvoLio.Launcher.RuntimeProfileStore.Load(),
+                    RuntimeProfileStore.Load(),
                     ClientVersion,
                     cancellation.Token);
             attemptedResolveRequest = resolveRequest;
@@ -247,10 +255,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             if (launchSelection.Profile is { } selectedProfile)
                 ValidateResolvedRuntimeRoute(effectiveGame, selectedProfile);
             var existingContentLookup = launchSelection.UsedLegacyManifest
-                ? await VelvoLio.FolioSpace.GameContentCache
+                ? await GameContentCache
                     .TryAdoptLegacyManifestAsync(
                         endpoint, manifest, cacheRoot, cancellation.Token)
-                : await VelvoLio.FolioSpace.GameContentCache.TryRestoreAsync(
+                : await GameContentCache.TryRestoreAsync(
                     endpoint, effectiveGame, cacheRoot,
                     launchSelection.Profile, cancellation.Token);
             if (existingContentLookup.IsReady && existingContentLookup.Content is { } content)
@@ -262,7 +270,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                         + $"{launchSelection.Profile.LaunchProfileId} r{launchSelection.Profile.ProfileRevision}.";
                 if (launchSelection.UsedLegacyManifest
                     && startAfterPreparation
-                    && VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game))
+                    && FolioSpaceDosContract.IsArchiveBacked(game))
                 {
                     (effectiveGame, content) = await RefreshDosLaunchForStartAsync(
                         endpoint, token, game, content, cacheRoot,
@@ -274,8 +282,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 StatusTextBlock.Text
                     = launchSelection.Profile is null
                     ? $"正在按旧版清单准备《{game.Title}》…" : $"正在按运行配置 {launchSelection.Profile.LaunchProfileId} r{launchSelection.Profile.ProfileRevision} 准备《{game.Title}》…";
-                var progress = new System.Progress<
-                    VelvoLio.FolioSpace.DownloadProgress>(UpdateDownloadProgress);
+                var progress = new Progress<DownloadProgress>(UpdateDownloadProgress);
                 content = await _contentCache.CacheAsync(
                     endpoint,
                     manifest,
@@ -290,7 +297,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             cancellation.Token.ThrowIfCancellationRequested();
             _cachedContentByGameId[game.Id] = content;
             _dosLaunchContextByGameId.Remove(game.Id);
-            PayloadTextBox.Text = System.Text.Json.JsonSerializer.Serialize(
+            PayloadTextBox.Text = JsonSerializer.Serialize(
                 content,
                 IndentedJson);
             StatusTextBlock.Text
@@ -298,7 +305,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 $"Entry file: {content.EntryFilePath}";
             ContentStatusTextBlock.Text = "本地内容完整，已通过大小与校验值检查。";
             PrepareRuntimeButton.IsEnabled = true;
-            ChangeDosStartupButton.IsEnabled = VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(effectiveGame);
+            ChangeDosStartupButton.IsEnabled = FolioSpaceDosContract.IsArchiveBacked(effectiveGame);
             ResetDosStartupButton.IsEnabled = ChangeDosStartupButton.IsEnabled;
             DownloadsStatusTextBlock.Text = $"《{effectiveGame.Title}》内容已就绪。";
             if (startAfterPreparation)
@@ -306,32 +313,32 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                     effectiveGame,
                     content);
         }
-        catch (VelvoLio.FolioSpace.FolioSpaceLaunchProfileUnavailableException exception)
+        catch (FolioSpaceLaunchProfileUnavailableException exception)
         {
             StatusTextBlock.Text = DescribeUnavailableLaunchProfile(
                 game, attemptedResolveRequest, exception);
         }
-        catch (System.Text.Json.JsonException exception)
+        catch (JsonException exception)
         {
             StatusTextBlock.Text = "FolioSpace returned an invalid launch profile: " + exception.Message;
         }
-        catch (System.Net.Http.HttpRequestException exception)
+        catch (HttpRequestException exception)
         {
             StatusTextBlock.Text = "Content download failed: " + exception.Message;
         }
-        catch (System.IO.InvalidDataException exception)
+        catch (InvalidDataException exception)
         {
             StatusTextBlock.Text = "Content verification failed: " + exception.Message;
         }
-        catch (System.IO.IOException exception)
+        catch (IOException exception)
         {
             StatusTextBlock.Text = "Cache write failed: " + exception.Message;
         }
-        catch (System.UnauthorizedAccessException exception)
+        catch (UnauthorizedAccessException exception)
         {
             StatusTextBlock.Text = "Cache access failed: " + exception.Message;
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         when (cancellation.IsCancellationRequested)
         {
             StatusTextBlock.Text = $"Content preparation canceled for {game.Title}.";
@@ -345,48 +352,48 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             }
             CacheGameButton.IsEnabled
                 = GamesListView.SelectedItem
-                    is VelvoLio.FolioSpace.FolioSpaceGame;
+                    is FolioSpaceGame;
             UpdatePrimaryActionState();
         }
     }
 
     private static void ValidateResolvedRuntimeRoute(
-        VelvoLio.FolioSpace.FolioSpaceGame effectiveGame,
-        VelvoLio.FolioSpace.FolioSpaceLaunchProfileIdentity profile)
+        FolioSpaceGame effectiveGame,
+        FolioSpaceLaunchProfileIdentity profile)
     {
-        var expectedRoute = VelvoLio.Launcher.RuntimeLaunchPlanner.Resolve(effectiveGame);
+        var expectedRoute = RuntimeLaunchPlanner.Resolve(effectiveGame);
         var expectedRuntimeId = expectedRoute.IsSupported
-            ? VelvoLio.Launcher.RuntimeCapabilityCatalog.GetRuntimeId(expectedRoute.Kind)
+            ? RuntimeCapabilityCatalog.GetRuntimeId(expectedRoute.Kind)
             : "unsupported";
         if (!string.Equals(expectedRuntimeId, profile.RuntimeId,
                 StringComparison.OrdinalIgnoreCase))
         {
-            throw new System.IO.InvalidDataException(
+            throw new InvalidDataException(
                 $"Resolved manifest routes to runtime '{expectedRuntimeId}', " +
                 $"but profile '{profile.LaunchProfileId}' selected '{profile.RuntimeId}'.");
         }
-        if (expectedRoute.Kind == VelvoLio.Launcher.RuntimeKind.Libretro
+        if (expectedRoute.Kind == RuntimeKind.Libretro
             && !string.Equals(
-                VelvoLio.Launcher.RuntimeCapabilityCatalog.GetLibretroCoreId(effectiveGame),
+                RuntimeCapabilityCatalog.GetLibretroCoreId(effectiveGame),
                 profile.CoreId,
                 StringComparison.OrdinalIgnoreCase))
         {
-            throw new System.IO.InvalidDataException(
+            throw new InvalidDataException(
                 "Resolved manifest routes to a different Libretro core than " +
                 $"profile '{profile.LaunchProfileId}'.");
         }
     }
 
     private static string DescribeUnavailableLaunchProfile(
-        VelvoLio.FolioSpace.FolioSpaceGame game,
-        VelvoLio.FolioSpace.FolioSpaceGameResolveRequest request,
-        VelvoLio.FolioSpace.FolioSpaceLaunchProfileUnavailableException exception)
+        FolioSpaceGame game,
+        FolioSpaceGameResolveRequest? request,
+        FolioSpaceLaunchProfileUnavailableException exception)
     {
         var runtime = request?.Runtimes is { Count: > 0 } runtimes ? runtimes[0] : null;
         if (runtime is null)
             return $"本机没有可用于《{game.Title}》的运行环境；请先在“运行环境”页面修复模拟器路径。";
         if (request?.Runtimes is { Count: > 1 } multipleRuntimes
-            && VelvoLio.Launcher.PlatformFilterCatalog.IsAggregateArcade(game.Platform))
+            && PlatformFilterCatalog.IsAggregateArcade(game.Platform))
         {
             var candidates = string.Join("、", multipleRuntimes.Select(candidate =>
                 string.Equals(candidate.Id, "mame", StringComparison.OrdinalIgnoreCase)
@@ -407,41 +414,38 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         return $"服务端没有与本机 {runtime.Id} 运行环境兼容的游戏配置：{exception.Message}";
     }
 
-    private async System.Threading.Tasks.Task<
-        (VelvoLio.FolioSpace.FolioSpaceGame EffectiveGame,
-         VelvoLio.FolioSpace.CachedGameContent Content)>
+    private async Task<(FolioSpaceGame EffectiveGame, CachedGameContent Content)>
         RefreshDosLaunchForStartAsync(
-            System.Uri endpoint,
+            Uri endpoint,
             string token,
-            VelvoLio.FolioSpace.FolioSpaceGame catalogGame,
-            VelvoLio.FolioSpace.CachedGameContent cachedContent,
+            FolioSpaceGame catalogGame,
+            CachedGameContent cachedContent,
             string cacheRoot,
-            System.Threading.CancellationToken cancellationToken)
+            CancellationToken cancellationToken)
     {
         if (cachedContent.LaunchProfile is not null)
             throw new InvalidOperationException(
                 "Profile-backed DOS content must be refreshed through the launch-profile resolver, not the legacy manifest endpoint.");
         if (string.IsNullOrWhiteSpace(catalogGame.ManifestUrl))
-            throw new System.IO.InvalidDataException("The legacy DOS catalog item has no manifest URL.");
+            throw new InvalidDataException("The legacy DOS catalog item has no manifest URL.");
         try
         {
             StatusTextBlock.Text = $"正在刷新《{catalogGame.Title}》的 DOS 启动配置…";
-            var manifest = await new VelvoLio.FolioSpace.FolioSpaceClient(SharedHttpClient)
+            var manifest = await new FolioSpaceClient(SharedHttpClient)
                 .GetGameManifestAsync(
                     endpoint, catalogGame.ManifestUrl, token, cancellationToken);
             try
             {
-                var refreshedContent = await VelvoLio.FolioSpace.GameContentCache
+                var refreshedContent = await GameContentCache
                     .RefreshDosLaunchMetadataAsync(
                         catalogGame, cachedContent, manifest, cancellationToken);
                 _dosLaunchMetadataWarningsByGameId.Remove(catalogGame.Id);
                 return (manifest.Game, refreshedContent);
             }
-            catch (VelvoLio.FolioSpace.DosArchiveRevisionChangedException)
+            catch (DosArchiveRevisionChangedException)
             {
                 StatusTextBlock.Text = $"《{catalogGame.Title}》归档版本已变化，正在重新下载并校验…";
-                var progress = new System.Progress<
-                    VelvoLio.FolioSpace.DownloadProgress>(UpdateDownloadProgress);
+                var progress = new Progress<DownloadProgress>(UpdateDownloadProgress);
                 var replacedContent = await _contentCache.CacheAsync(
                     endpoint, manifest, token, cacheRoot,
                     progress, launchProfile: null, cancellationToken);
@@ -450,10 +454,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             }
         }
         catch (Exception exception) when (
-            exception is System.Net.Http.HttpRequestException
-            or System.Text.Json.JsonException
-            or System.IO.InvalidDataException
-            or System.IO.IOException)
+            exception is HttpRequestException
+            or JsonException
+            or InvalidDataException
+            or IOException)
         {
             _dosLaunchMetadataWarningsByGameId[catalogGame.Id]
                 = "DOS 启动清单暂时无法刷新，已使用最近一次有效配置：" + exception.Message;
@@ -462,20 +466,20 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     private async void PrepareRuntimeButton_Click(
-        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        object sender, RoutedEventArgs e)
     {
         await PrepareSelectedGameAsync(startAfterPreparation: false);
     }
 
     private async void StartRuntimeButton_Click(
-        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        object sender, RoutedEventArgs e)
     {
         await PrepareSelectedGameAsync(startAfterPreparation: true);
     }
 
-    private async System.Threading.Tasks.Task PrepareAndStartRuntimeAsync(
-        VelvoLio.FolioSpace.FolioSpaceGame game,
-        VelvoLio.FolioSpace.CachedGameContent cachedContent)
+    private async Task PrepareAndStartRuntimeAsync(
+        FolioSpaceGame game,
+        CachedGameContent cachedContent)
     {
         try
         {
@@ -491,11 +495,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 StartPreparedRuntime();
             }
         }
-        catch (System.IO.IOException exception)
+        catch (IOException exception)
         {
             StatusTextBlock.Text = "Runtime profile could not be read: " + exception.Message;
         }
-        catch (System.Text.Json.JsonException exception)
+        catch (JsonException exception)
         {
             StatusTextBlock.Text = "Runtime profile is invalid: " + exception.Message;
         }
@@ -503,10 +507,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
 
     private async void ChangeDosStartupButton_Click(
-        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        object sender, RoutedEventArgs e)
     {
-        if (GamesListView.SelectedItem is not VelvoLio.FolioSpace.FolioSpaceGame game
-            || !VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game)
+        if (GamesListView.SelectedItem is not FolioSpaceGame game
+            || !FolioSpaceDosContract.IsArchiveBacked(game)
             || !_cachedContentByGameId.TryGetValue(game.Id, out var cachedContent))
         {
             StatusTextBlock.Text = "请先缓存并校验一个 DOS 归档游戏。";
@@ -519,10 +523,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     private async void ResetDosStartupButton_Click(
-        object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+        object sender, RoutedEventArgs e)
     {
-        if (GamesListView.SelectedItem is not VelvoLio.FolioSpace.FolioSpaceGame game
-            || !VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game)
+        if (GamesListView.SelectedItem is not FolioSpaceGame game
+            || !FolioSpaceDosContract.IsArchiveBacked(game)
             || !_cachedContentByGameId.TryGetValue(game.Id, out var cachedContent)
             || string.IsNullOrWhiteSpace(cachedContent.VerifiedMainSha1))
         {
@@ -531,8 +535,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         }
         try
         {
-            await System.Threading.Tasks.Task.Run(() =>
-                VelvoLio.Launcher.DosLaunchSelectionStore.Clear(
+            await Task.Run(() =>
+                DosLaunchSelectionStore.Clear(
                     game.Id, cachedContent.VerifiedMainSha1));
             _dosLaunchContextByGameId.Remove(game.Id);
             if (await EnsureDosArchiveLaunchAsync(game, cachedContent, forceChooser: false))
@@ -541,21 +545,21 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             }
         }
         catch (Exception exception) when (
-            exception is System.IO.IOException
+            exception is IOException
             or UnauthorizedAccessException
-            or System.Text.Json.JsonException)
+            or JsonException)
         {
             StatusTextBlock.Text = "DOS 启动程序选择无法重置：" + exception.Message;
             ContentStatusTextBlock.Text = StatusTextBlock.Text;
         }
     }
 
-    private async System.Threading.Tasks.Task<bool> EnsureDosArchiveLaunchAsync(
-        VelvoLio.FolioSpace.FolioSpaceGame game,
-        VelvoLio.FolioSpace.CachedGameContent cachedContent,
+    private async Task<bool> EnsureDosArchiveLaunchAsync(
+        FolioSpaceGame game,
+        CachedGameContent cachedContent,
         bool forceChooser)
     {
-        if (!VelvoLio.FolioSpace.FolioSpaceDosContract.IsArchiveBacked(game))
+        if (!FolioSpaceDosContract.IsArchiveBacked(game))
             return true;
         if (!_supportsDosArchiveLaunch)
         {
@@ -564,29 +568,29 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         }
         StatusTextBlock.Text = $"正在安全解压并读取《{game.Title}》的 DOS 启动程序…";
         ContentStatusTextBlock.Text = "正在检查归档路径、大小和启动候选项…";
-        VelvoLio.Launcher.DosArchivePreparationResult prepared;
+        DosArchivePreparationResult prepared;
         try
         {
-            prepared = await System.Threading.Tasks.Task.Run(
-                () => VelvoLio.Launcher.DosArchiveWorkspace.Prepare(
+            prepared = await Task.Run(
+                () => DosArchiveWorkspace.Prepare(
                     game, cachedContent, allowAutomaticSelection: true));
         }
-        catch (Exception exception) when (exception is System.IO.IOException
-            or System.UnauthorizedAccessException
-            or System.Text.Json.JsonException)
+        catch (Exception exception) when (exception is IOException
+            or UnauthorizedAccessException
+            or JsonException)
         {
             StatusTextBlock.Text = "DOS 启动工作区读取失败：" + exception.Message;
             ContentStatusTextBlock.Text = StatusTextBlock.Text;
             return false;
         }
-        if (prepared.State == VelvoLio.Launcher.DosArchivePreparationState.Failed)
+        if (prepared.State == DosArchivePreparationState.Failed)
         {
             StatusTextBlock.Text = prepared.Message;
             ContentStatusTextBlock.Text = prepared.Message;
             return false;
         }
         if (!forceChooser
-            && prepared.State == VelvoLio.Launcher.DosArchivePreparationState.Ready
+            && prepared.State == DosArchivePreparationState.Ready
             && prepared.Context is not null)
         {
             ApplyDosLaunchContext(game, prepared.Context);
@@ -604,10 +608,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             StatusTextBlock.Text = $"已取消《{game.Title}》的 DOS 启动程序选择。";
             return false;
         }
-        var requested = await System.Threading.Tasks.Task.Run(
-            () => VelvoLio.Launcher.DosArchiveWorkspace.Prepare(
+        var requested = await Task.Run(
+            () => DosArchiveWorkspace.Prepare(
                 game, cachedContent, selected.RelativePath, allowAutomaticSelection: false));
-        if (requested.State != VelvoLio.Launcher.DosArchivePreparationState.Ready
+        if (requested.State != DosArchivePreparationState.Ready
             || requested.Context is null)
         {
             StatusTextBlock.Text = requested.Message;
@@ -616,13 +620,13 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         }
         try
         {
-            await System.Threading.Tasks.Task.Run(() =>
-                VelvoLio.Launcher.DosArchiveWorkspace.SaveSelection(
+            await Task.Run(() =>
+                DosArchiveWorkspace.SaveSelection(
                     game.Id, requested.Context.ArchiveSha1, requested.Context.EntryRelativePath));
         }
-        catch (Exception exception) when (exception is System.IO.IOException
-            or System.UnauthorizedAccessException
-            or System.Text.Json.JsonException)
+        catch (Exception exception) when (exception is IOException
+            or UnauthorizedAccessException
+            or JsonException)
         {
             StatusTextBlock.Text = "DOS 启动程序选择无法保存：" + exception.Message;
             ContentStatusTextBlock.Text = StatusTextBlock.Text;
