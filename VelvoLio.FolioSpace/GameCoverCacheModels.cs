@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-
 namespace VelvoLio.FolioSpace
 {
     public sealed record GameCoverSynchronizationProgress(

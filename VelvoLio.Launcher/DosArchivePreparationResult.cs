@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace VelvoLio.Launcher;
 
 public sealed record DosArchivePreparationResult(

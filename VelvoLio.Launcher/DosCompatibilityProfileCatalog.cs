@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace VelvoLio.Launcher;
 
 public static class DosCompatibilityProfileCatalog

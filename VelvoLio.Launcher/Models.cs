@@ -1,9 +1,3 @@
-using System.Numerics;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using VelvoLio.FolioSpace;
-
 namespace VelvoLio.Launcher;
 
 public enum RuntimeKind

@@ -1,26 +1,12 @@
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO.Compression;
-using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WindowsRuntime;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
-using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.Windows.AppNotifications;
-using Microsoft.Windows.AppNotifications.Builder;
-using Microsoft.Windows.Management.Deployment;
-using Microsoft.Windows.System;
 using VelvoLio.FolioSpace;
 using VelvoLio.Launcher;
-using WinRT.Interop;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Storage;
-using Windows.Storage.Streams;
 
 namespace VelvoLio.Windows;
 

@@ -1,36 +1,11 @@
-using System;
 using System.Buffers;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.IO.Compression;
-using System.IO.MemoryMappedFiles;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Runtime.InteropServices.Marshalling;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using System.Threading;
-using System.Threading.Tasks;
-using Windows.Graphics.DirectX.Direct3D11;
-using Windows.Management.Deployment;
-using Windows.Storage;
-using Windows.Storage.Pickers;
-using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using VelvoLio.FolioSpace;
 using VelvoLio.Launcher;
-using Buffer = System.Buffer;
 using Color = Windows.UI.Color;
-using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
-using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 
 namespace VelvoLio.Windows;
 

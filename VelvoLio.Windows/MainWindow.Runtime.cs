@@ -2,15 +2,10 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.Win32;
 using VelvoLio.FolioSpace;
 using VelvoLio.Launcher;
 using System.Diagnostics;
 using System.Text.Json;
-using Windows.System;
-using Windows.UI.ViewManagement;
-using WinRT.Interop;
 
 namespace VelvoLio.Windows;
 public sealed partial class MainWindow

@@ -1,17 +1,10 @@
 using System.ComponentModel;
 using System.Text.Json;
-using Windows.System;
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Automation;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Input;
 using VelvoLio.FolioSpace;
 using VelvoLio.Launcher;
 using VelvoLio.Windows.Security;
 using VelvoLio.Windows.Settings;
-using Windows.Storage.Pickers;
-using WinRT.Interop;
 
 namespace VelvoLio.Windows;
 

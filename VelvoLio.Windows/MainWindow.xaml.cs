@@ -1,19 +1,8 @@
-using System.Net.Http;
 using System.Text.Json;
-using Microsoft.UI;
-using Microsoft.UI.Windowing;
-using Windows.Graphics;
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
 using VelvoLio.FolioSpace;
 using VelvoLio.Launcher;
 using VelvoLio.Windows.Settings;
-using System.Net.Security;
-using System.Net.WebSockets;
-using Windows.Storage.Pickers;
-using WinRT.Interop;
 using Microsoft.UI.Xaml.Media.Imaging;
 using System.Runtime.InteropServices;
 

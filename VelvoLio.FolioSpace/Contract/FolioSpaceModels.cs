@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace VelvoLio.FolioSpace;
 
 public sealed record FolioSpaceClientIdentity(string Name, string Version, string Platform, string Architecture);
