@@ -42,7 +42,6 @@ public static class CatalogCompatibilityAnalyzer
         List<CatalogCompatibilityIssue> issues = new();
         AddRequiredMetadataIssues(game, issues);
 
-        var normalizedPlatform = Normalize(game.Platform);
         var normalizedFormat = Normalize(game.Format);
         var extension = ResolveExtension(game.FileName?.Trim() ?? string.Empty, normalizedFormat);
 

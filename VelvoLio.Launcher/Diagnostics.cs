@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using VelvoLio.FolioSpace;
 
 namespace VelvoLio.Launcher;
@@ -72,7 +73,7 @@ public sealed record GameControllerScanReport( bool IsAvailable, string Summary,
     public static GameControllerScanReport Unavailable( string summary ) => new( false, summary, [] );
 }
 public sealed record GameInputReadinessReport( string? InputProfile, GameControllerScanReport Controllers, string Summary, IReadOnlyList<RuntimeDiagnosticItem> Items );
-[System.Runtime.InteropServices.StructLayout( System.Runtime.InteropServices.LayoutKind.Sequential )]
+[StructLayout( LayoutKind.Sequential )]
 internal struct XInputCapabilities
 {
     internal byte Type;
@@ -81,7 +82,7 @@ internal struct XInputCapabilities
     internal XInputGamepad Gamepad;
     internal XInputVibration Vibration;
 }
-[System.Runtime.InteropServices.StructLayout( System.Runtime.InteropServices.LayoutKind.Sequential )]
+[StructLayout( LayoutKind.Sequential )]
 internal struct XInputGamepad
 {
     internal ushort Buttons;
@@ -92,7 +93,7 @@ internal struct XInputGamepad
     internal short ThumbRightX;
     internal short ThumbRightY;
 }
-[System.Runtime.InteropServices.StructLayout( System.Runtime.InteropServices.LayoutKind.Sequential )]
+[StructLayout( LayoutKind.Sequential )]
 internal struct XInputVibration
 {
     internal ushort LeftMotorSpeed;
@@ -101,6 +102,6 @@ internal struct XInputVibration
 
 internal static partial class XInputNative
 {
-    [System.Runtime.InteropServices.LibraryImport( "xinput1_4.dll", EntryPoint = "XInputGetCapabilities" )]
+    [LibraryImport( "xinput1_4.dll", EntryPoint = "XInputGetCapabilities" )]
     internal static partial uint GetCapabilities( uint userIndex, uint flags, out XInputCapabilities capabilities );
 }

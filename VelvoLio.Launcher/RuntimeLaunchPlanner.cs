@@ -3,7 +3,7 @@ using VelvoLio.FolioSpace;
 
 namespace VelvoLio.Launcher;
 
-public sealed class RuntimeLaunchPlanner
+public static class RuntimeLaunchPlanner
 {
     public static RuntimeResolution Resolve(FolioSpaceGame game)
     {
