@@ -110,9 +110,12 @@ public sealed class FolioSpaceClient(HttpClient httpClient)
         Uri endpoint, string? gameId, string? token, CancellationToken cancellationToken = default)
         => SendAsync<FolioSpaceGamePlayStats>(HttpMethod.Get, endpoint, GamePath(gameId, "play-stats"), token, null, cancellationToken);
 
-    /// <summary>True when the address has the endpoint's scheme, host and port: only there does the token go.</summary>
-    internal static bool IsServiceAddress(Uri endpoint, Uri address)
-        => Uri.Compare(endpoint, address, UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0;
+    /// <summary>Adds the token as a bearer token when the request goes to the endpoint's scheme, host and port: only there does the token go.</summary>
+    internal static void AddServiceToken(HttpRequestMessage request, Uri endpoint, string? token)
+    {
+        if (Uri.Compare(endpoint, request.RequestUri, UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+    }
 
     private static string GamePath(string? gameId, string resource)
     {
@@ -126,8 +129,8 @@ public sealed class FolioSpaceClient(HttpClient httpClient)
         if (endpoint.Scheme is not ("http" or "https"))
             throw new HttpRequestException($"The FolioSpace endpoint '{endpoint}' is not an HTTP address.");
         using var request = new HttpRequestMessage(method, new Uri(endpoint, url));
-        if (!string.IsNullOrEmpty(token) && IsServiceAddress(endpoint, request.RequestUri!))
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (!string.IsNullOrEmpty(token))
+            AddServiceToken(request, endpoint, token);
         if (body is not null)
             request.Content = JsonContent.Create(body, options: JsonOptions);
 

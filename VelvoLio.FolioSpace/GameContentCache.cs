@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -344,8 +343,7 @@ public sealed class GameContentCache(HttpClient httpClient)
         CancellationToken cancellationToken)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, file.SourceUrl);
-        if (FolioSpaceClient.IsServiceAddress(endpoint, request.RequestUri!))
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        FolioSpaceClient.AddServiceToken(request, endpoint, token);
         using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
         var total = file.Size is > 0 ? file.Size : response.Content.Headers.ContentLength;
