@@ -350,6 +350,7 @@ public sealed class GameContentCache(HttpClient httpClient)
         var fileName = Path.GetFileName(file.RelativePath);
 
         var verifier = new ChecksumVerifier(file.Checksum, IncrementalHash.CreateHash(file.Checksum.Algorithm));
+        using var hash = verifier.Hash;
         using var sha1 = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         long received = 0;
@@ -371,11 +372,8 @@ public sealed class GameContentCache(HttpClient httpClient)
         progress?.Report(new DownloadProgress(title, fileName, received, total, ContentPreparationPhase.Verifying));
         if (file.Size is > 0 && received != file.Size)
             throw new InvalidDataException($"'{fileName}' is {received} bytes; the manifest declares {file.Size}.");
-        using (verifier.Hash)
-        {
-            if (!string.Equals(Convert.ToHexString(verifier.Hash.GetHashAndReset()), verifier.Checksum.Value, StringComparison.Ordinal))
-                throw new InvalidDataException($"'{fileName}' does not match its {verifier.Checksum.Algorithm.Name} checksum.");
-        }
+        if (!string.Equals(Convert.ToHexString(verifier.Hash.GetHashAndReset()), verifier.Checksum.Value, StringComparison.Ordinal))
+            throw new InvalidDataException($"'{fileName}' does not match its {verifier.Checksum.Algorithm.Name} checksum.");
 
         return Convert.ToHexString(sha1.GetHashAndReset());
     }

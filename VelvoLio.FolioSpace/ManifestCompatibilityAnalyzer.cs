@@ -18,7 +18,7 @@ public static class ManifestCompatibilityAnalyzer
         }
 
         var isPc98 = IsPc98(manifest.Game);
-        if (files.Where(file => string.Equals(
+        if (isPc98 && files.Where(file => string.Equals(
             file.Role,
             "font",
             StringComparison.OrdinalIgnoreCase)).ToArray() is { Length: > 1 })

@@ -84,4 +84,24 @@ public sealed class ManifestCompatibilityAnalyzerTests
         Assert.Equal(ManifestCompatibilityState.Invalid, evaluation.State);
         Assert.Contains(evaluation.Issues, issue => issue.Code == "unknown-file-role");
     }
+
+    [Fact]
+    public void Evaluate_GivesTheMultipleFontErrorOnlyToPc98Manifests()
+    {
+        FolioSpaceManifestFile[] files =
+        [
+            new("game.hdi", "entry", "/files/8", 16, Sha1),
+            new("FONT.bmp", "font", "/files/8/font", 4, Sha1),
+            new("FONT2.bmp", "font", "/files/8/font2", 4, Sha1)
+        ];
+        var pc98 = new FolioSpaceGame("8", "Pc98", "pc98", null, "hdi", "game.hdi", 16, Sha1, null, null, null, "/manifests/8", "/files/8");
+        var other = pc98 with { Platform = "dos" };
+
+        var pc98Evaluation = ManifestCompatibilityAnalyzer.Evaluate(pc98, new FolioSpaceGameManifest(pc98, "/files/8", "game.hdi", files));
+        var otherEvaluation = ManifestCompatibilityAnalyzer.Evaluate(other, new FolioSpaceGameManifest(other, "/files/8", "game.hdi", files));
+
+        Assert.Contains(pc98Evaluation.Issues, issue => issue.Code == "multiple-pc98-font-resources");
+        Assert.DoesNotContain(otherEvaluation.Issues, issue => issue.Code == "multiple-pc98-font-resources");
+        Assert.Contains(otherEvaluation.Issues, issue => issue.Code == "unknown-file-role");
+    }
 }
