@@ -452,6 +452,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {
+            if (!string.Equals(status.Tag as string, game.Id, StringComparison.Ordinal)) return;
             status.Text = "需检查";
         }
     }

@@ -608,9 +608,21 @@ public sealed partial class MainWindow : Window
             StatusTextBlock.Text = $"已取消《{game.Title}》的 DOS 启动程序选择。";
             return false;
         }
-        var requested = await Task.Run(
-            () => DosArchiveWorkspace.Prepare(
-                game, cachedContent, selected.RelativePath, allowAutomaticSelection: false));
+        DosArchivePreparationResult requested;
+        try
+        {
+            requested = await Task.Run(
+                () => DosArchiveWorkspace.Prepare(
+                    game, cachedContent, selected.RelativePath, allowAutomaticSelection: false));
+        }
+        catch (Exception exception) when (exception is IOException
+            or UnauthorizedAccessException
+            or JsonException)
+        {
+            StatusTextBlock.Text = "DOS 启动工作区读取失败：" + exception.Message;
+            ContentStatusTextBlock.Text = StatusTextBlock.Text;
+            return false;
+        }
         if (requested.State != DosArchivePreparationState.Ready
             || requested.Context is null)
         {
