@@ -1004,9 +1004,8 @@ public static class RuntimePrerequisiteDiagnostics
             return;
         }
 
-        var entryExtension = Path.GetExtension(plan.EntryFilePath);
-        if (entryExtension != ".exe" && entryExtension != ".com" && entryExtension != ".bat" &&
-            entryExtension != ".EXE" && entryExtension != ".COM" && entryExtension != ".BAT")
+        var entryExtension = Path.GetExtension(plan.EntryFilePath).ToLowerInvariant();
+        if (entryExtension != ".exe" && entryExtension != ".com" && entryExtension != ".bat")
         {
             items.Add(RuntimeDiagnosticItem.Error(
                 "DOSBox Staging requires an explicit EXE, COM, or BAT entry. ZIP/DOSZ packages must expose a safe extracted entry in the FolioSpace manifest."));

@@ -84,20 +84,22 @@ public sealed class RuntimeLaunchPlannerTests
         Assert.True(report.CanLaunch, report.Summary);
     }
 
-    [Fact]
-    public void DosboxStaging_PlainProgram_RunsAWritableCopyWithItsConfiguration()
+    [Theory]
+    [InlineData("GAME.EXE")]
+    [InlineData("Game.Exe")]
+    public void DosboxStaging_PlainProgram_RunsAWritableCopyWithItsConfiguration(string program)
     {
         var executable = Runtime("dosbox.exe", "SDL2.dll", "doc/manual.txt", "resources/");
         var cache = NewDirectory();
-        var entry = WriteFile(cache, "GAME.EXE");
+        var entry = WriteFile(cache, program);
         var configuration = WriteFile(cache, "dosbox.conf", "[cpu]\ncycles=auto\n");
-        var game = Game("104", "dos", "GAME.EXE");
+        var game = Game("104", "dos", program);
 
         var (plan, report) = PlanAndCheck(game, Content("104", entry, configuration), RuntimeAutoConfigurator.DiscoverDosboxStaging([executable]));
 
         var workspace = Path.Combine(DataRoot, "DOS", "game-104", ".velvolio-dos", "unverified");
         Assert.Equal(
-            ["--fullscreen", "-noprimaryconf", "-nolocalconf", "-conf", Path.Combine(workspace, "dosbox.conf"), Path.Combine(workspace, "GAME.EXE")],
+            ["--fullscreen", "-noprimaryconf", "-nolocalconf", "-conf", Path.Combine(workspace, "dosbox.conf"), Path.Combine(workspace, program)],
             plan.Arguments);
         Assert.Equal(workspace, plan.WorkingDirectory);
         Assert.True(report.CanLaunch, report.Summary);
